@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace PalworldHost {
+    static class Program {
+        [STAThread]static void Main(string[] args){
+            // Update mode is checked first, with exactly two arguments, and runs without any
+            // window setup.
+            if(args.Length==2 && args[0]=="--apply-update"){Environment.ExitCode=UpdateProtocol.Apply(args[1]);return;}
+            Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
+            // The old failure file is deleted first, so one left behind from an earlier run cannot
+            // be mistaken for a new failure.
+            if(args.Contains("--mod-test")){try{string resultFile=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"模组自测失败.txt");if(File.Exists(resultFile))File.Delete(resultFile);Task.Run(()=>ModTests.Run(AppDomain.CurrentDomain.BaseDirectory,args.Contains("--live"))).GetAwaiter().GetResult();}catch(Exception e){File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"模组自测失败.txt"),e.ToString());Environment.ExitCode=1;}return;}
+            if(args.Contains("--self-test")){try{SelfTest.Run();}catch(Exception e){File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"自测失败.txt"),e.ToString());Environment.ExitCode=1;}return;}
+            try{
+            // The mutex name comes from a hash of the folder, which limits it to one running copy
+            // per folder in this session.
+            using(var once=new Mutex(false,"Local\\PalworldHost_"+AppDomain.CurrentDomain.BaseDirectory.GetHashCode()))
+            {if(!once.WaitOne(0)){MessageBox.Show("此目录的开服工具已经运行。");return;}
+            // Released in finally, so even a crash inside the form lets the next start go ahead.
+            try{Application.Run(new MainForm(null));}finally{once.ReleaseMutex();}}
+            }catch(Exception ex){MessageBox.Show(ex.ToString(),"帕鲁开服工具启动失败");}
+        }
+    }
+}
