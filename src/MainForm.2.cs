@@ -78,56 +78,17 @@ namespace PalworldHost {
  // other folders are ignored. The trailing backslash stops a sibling folder such as "Root2" from
  // matching "Root". If any such process cannot be inspected, usually because of a privilege
  // difference, the whole scan fails instead of guessing.
- try{string f=Path.GetFullPath(p.MainModule.FileName);if(f.StartsWith(opt.Root.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))list.Add(p);else p.Dispose();}catch(Exception){p.Dispose();throw new Exception("存在无法核实路径的帕鲁进程，请使用相同权限运行管理器。");}} return list; }
+ try{string f=Path.GetFullPath(p.MainModule.FileName);if(f.StartsWith(opt.Root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))list.Add(p);else p.Dispose();}catch(Exception){p.Dispose();throw new Exception("存在无法核实路径的帕鲁进程，请使用相同权限运行管理器。");}} return list; }
  /// <summary>
  /// Every Process returned by Servers must be disposed by the caller, even when it is only counted.
  /// </summary>
  void RequireStopped(){var l=Servers();bool any=l.Count>0;foreach(var p in l)p.Dispose();if(any)throw new Exception("请先安全停服，再进行更新、备份或配置修改。");}
- /// <summary>
- /// Elevation needs ShellExecute with the runas verb, which cannot redirect output, so output is
- /// captured only in the non-elevated mode. The result comes from the Exited event.
- /// </summary>
- async Task<int> Run(string file,string args,string dir,bool elevate=false){var tcs=new TaskCompletionSource<int>();var info=new ProcessStartInfo(file,args){WorkingDirectory=dir,UseShellExecute=elevate,RedirectStandardOutput=!elevate,RedirectStandardError=!elevate,CreateNoWindow=!elevate};if(elevate)info.Verb="runas";var p=new Process{StartInfo=info,EnableRaisingEvents=true};p.Exited+=(s,e)=>tcs.TrySetResult(p.ExitCode);if(!elevate){p.OutputDataReceived+=(s,e)=>{if(!string.IsNullOrEmpty(e.Data))Log(e.Data);};p.ErrorDataReceived+=(s,e)=>{if(!string.IsNullOrEmpty(e.Data))Log(e.Data);};}using(p){p.Start();if(!elevate){p.BeginOutputReadLine();p.BeginErrorReadLine();}return await tcs.Task;}}
- /// <summary>
- /// Progress is logged about every 20 MiB (20971520 bytes), and only when the server sends a
- /// length.
- /// </summary>
- async Task Download(string url,string file){Directory.CreateDirectory(Path.GetDirectoryName(file));var q=(HttpWebRequest)WebRequest.Create(url);q.Timeout=600000;q.ReadWriteTimeout=600000;using(var r=(HttpWebResponse)await q.GetResponseAsync()){var total=r.ContentLength;using(var i=r.GetResponseStream())using(var o=File.Create(file)){var b=new byte[1048576];long d=0,last=0;int n;while((n=await i.ReadAsync(b,0,b.Length))>0){await o.WriteAsync(b,0,n);d+=n;if(total>0&&d-last>=20971520){last=d;Log("已下载 "+(d*100/total)+"%");}}}}}
  async Task Install(){CheckPaths();Directory.CreateDirectory(opt.Root);Directory.CreateDirectory(opt.Steam);var exe=Path.Combine(opt.Steam,"steamcmd.exe");if(!File.Exists(exe)){Log("下载 SteamCMD…");string zip=Path.Combine(home,"steamcmd.zip");await Download("https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip",zip);try{ZipFile.ExtractToDirectory(zip,opt.Steam);}finally{File.Delete(zip);}}
  Log("下载或更新帕鲁服务端…");int code=await Run(exe,"+force_install_dir "+Q(opt.Root)+" +login anonymous +app_update "+opt.App+" validate +quit",home);if(code!=0)throw new Exception("SteamCMD 失败："+code);
  // A marker file under Saved records a successful VC++ install so later updates do not prompt UAC
  // again. A nonzero exit is only logged, since a newer installed version also returns one.
  string redist=Path.Combine(opt.Root,"Redist","VC_redist.x64.exe");string old=Path.Combine(opt.Root,"Saved","palworldhost-vcredist.done");if(File.Exists(redist)&&!File.Exists(old)){Log("请确认 UAC，安装或确认服务端所需 VC++ x64 组件…");code=await Run(redist,"/passive /norestart",opt.Root,true);if(code!=0)Log("VC++ 返回 "+code+"；若已有更新版本可忽略，否则请安装微软 VC++ x64。");else{File.WriteAllText(old,DateTime.Now.ToString());}}
  var d=Path.Combine(opt.Root,"DefaultPalWorldSettings.ini");if(File.Exists(d)&&!File.Exists(SettingsPath)){Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));File.Copy(d,SettingsPath);}LoadConfig();Log("服务端已安装或更新。");}
- async Task StartServer(){if(busy)return;CheckPaths();
- string exe=UE(); if(!File.Exists(exe))throw new Exception("未找到服务端，请先安装或选择已有游戏目录。"); if(dirty||rawDirty)throw new Exception("请先保存或应用配置修改。"); var ready=Servers();bool active=ready.Count>0;foreach(Process x in ready)x.Dispose();if(active)throw new Exception("检测到同目录服务端已在运行。");bool changed;try{changed=ini!=null&&loaded!=File.ReadAllText(SettingsPath);}catch(Exception ex){throw new Exception("配置文件不可访问："+ex.Message);} if(changed)throw new Exception("配置已被外部修改，请重新载入后再启动。");
- try{await Firewall(false,opt.Port);}catch(Exception e){Log(e.Message);}
- // Records the log length before launch so that old "process startup success" lines from a
- // previous run cannot count as success.
- var gameLog=Path.Combine(opt.Root,"Pal","Saved","Logs","Pal.log");long start=File.Exists(gameLog)?new FileInfo(gameLog).Length:0;
- // Startup may return extra processes besides the server exe; only the entry whose path equals exe
- // is treated as the server, and the others are compatibility helpers whose exit is logged but
- // tolerated.
- Log("正在启动服务端…");var steamClient=UpdateProtocol.SteamClient(updateCfg);var info=UpdateProtocol.Startup(exe,ini,steamClient?Path.Combine(opt.Root,"Pal","Binaries","Win64","Thirdparty","CrossPlayLibraries","steam_api64.dll"):null);var started=new Process[info.Length];for(int i=0;i<info.Length;i++){var pi=new ProcessStartInfo(info[i].Item1,info[i].Item2){WorkingDirectory=UpdateProtocol.root,UseShellExecute=false,CreateNoWindow=true};started[i]=Process.Start(pi);if(info[i].Item1!=exe)Log("客户端兼容层已启动："+Path.GetFileName(info[i].Item1));}
- // When the Steam client path is off, the Steam login check counts as already passed, so only game
- // start and listening are awaited.
- bool listening=false,game=false,steam=!steamClient;long prev=start;
- // Polls once a second for up to 1800 passes, about 30 minutes, before giving up.
- try{for(int i=0;i<1800;i++){await Task.Delay(1000);
-  // A helper that exits is disposed and nulled so it is reported only once; the server exiting
-  // aborts the start at once.
-  for(int j=0;j<started.Length;j++)if(started[j]!=null&&started[j].HasExited){if(info[j].Item1==exe)throw new Exception("服务端进程在 "+(i+1)+" 秒内退出，启动失败。");Log(Path.GetFileName(info[j].Item1)+" 在 "+(i+1)+" 秒内退出；主服务端仍在继续验证。");started[j].Dispose();started[j]=null;}
-  // Reads only what the game log gained since the last pass, backing up at most 1 MiB (1048576
-  // bytes) before the previous length so a match split across passes is still seen. If the log
-  // shrank it was rotated, so reading restarts at 0. The port match compares group 1 with the
-  // configured game port, and Nat State "2" marks it listening; a later match for the same port
-  // overrides an earlier one.
-  string text="";try{if(File.Exists(gameLog)){long length=new FileInfo(gameLog).Length;using(var stream=new FileStream(gameLog,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete)){if(prev>length)prev=0;stream.Seek(Math.Max(0,prev-1048576),SeekOrigin.Begin);using(var reader=new StreamReader(stream))text=reader.ReadToEnd();}prev=length>999999999?0:length;}}catch(Exception e){if(i==0)Log("读取游戏日志失败："+e.Message);}if(text.Length>0){game|=text.Contains("process startup success");steam|=text.Contains("LogSteamClient(OnValidateAuthTicketResponse)");var regex=new Regex(@"Recv: port: (\d+)\(Nat: (\d+)\), Nat State: (\d+)");foreach(Match match in regex.Matches(text))if(match.Groups[1].Value==port.Value.ToString())listening=match.Groups[3].Value=="2";}
-  if(listening&&game&&steam){Log("已验证游戏启动、服务器监听和登录通道。请真实客户端加入验证。");return;}if(i>0&&i%15==0)Log("正在等待服务端端口监听和 Steam 登录通道确认…");}}finally{foreach(var x in started)if(x!=null)x.Dispose();}
- // Listening without the login callback is still accepted with a note; anything else after the
- // wait is reported as a failure.
- if(listening&&(!game||!steam))Log("服务端正在监听，继续等待登录回调。");else throw new Exception("服务端未在 "+Wait()+" 秒内确认完成；未看到游戏启动或端口监听成功。");}
- async Task<string> Api(string endpoint,string body){using(var c=new ClientInfo(opt.ApiPort,opt.ApiPass))return await c.Post(endpoint,body);}
  async Task StopServer(){CheckPaths();var servers=Servers();if(servers.Count==0){Log("没有发现由本工具目录启动的服务端进程。");return;}
  bool api=ini!=null&&ini.Get("RESTAPIEnabled","").Equals("True",StringComparison.OrdinalIgnoreCase);
  // The world is saved through REST first, with a 3-second pause before shutdown. The loop then
@@ -135,22 +96,9 @@ namespace PalworldHost {
  if(api){try{await Api("save","{}");await Task.Delay(3000);await Api("shutdown","{\"waittime\":0,\"message\":\"Shutting down\"}");}catch(Exception e){Log("REST API 停服失败，服务端可能已经退出："+e.Message);}}else Log("REST API 不可用；若服务端仍在运行，请调整世界或等待服务端自行退出。");for(int i=0;i<long.MaxValue;i++){bool all=true;foreach(var p in servers)all&=p.HasExited;if(all)break;await Task.Delay(1000);if(i>0&&i%8==0)Log("等待游戏确认退出并保存…");}
 }
  /// <summary>
- /// Writes a fresh random admin password and port into the settings, and stores them only after the
- /// API answers with them.
- /// </summary>
- async Task PrepareApi(){if(!opt.EnableGameDataApi)return;var pass=Guid.NewGuid().ToString("N");int port=GreenClient.Port();Atomic(SettingsPath,ini.Set("RESTAPIEnabled","True").Set("RESTAPIPort",port.ToString()).Set("AdminPassword",pass).Render());
- var c=new ClientInfo(port,pass);try{if(!await c.Ready("ApiReady"))throw new Exception("端口未响应或密码未应用；API验证失败。");opt.ApiPort=port;opt.ApiPass=pass;SaveTool();}finally{c.Dispose();}
- }
- async Task Firewall(bool block,int rest=8212){var rules="PalworldHost-"+port.Value;try{NetFirewallRule r=new NetFirewallRule{Protocol="UDP",LocalPort=port.Value.ToString(),Action=NetFirewallAction.Allow,Enabled=NetFirewallRuleState.True,Profile=NetFirewallProfile.All};r.Add(rules,block?"PalworldHost REST":"PalworldServer",ini.Get("RESTAPIEnabled","").Equals("True",StringComparison.OrdinalIgnoreCase)?opt.ApiPort.ToString():opt.GameApiPort.ToString());if(!block)r.Add(rules+"-query","PalworldServer",rest.ToString());Log("Windows 防火墙域/私网规则：UDP "+port.Value+(block?" 与 REST 端口可从局域网访问；公网规则已移除。":"。路由器/云防火墙仍必须转发。"));}catch(Exception e){Log("未能更新防火墙域/私网规则："+e.Message);}await Task.FromResult(0);}
- /// <summary>
  /// Links anywhere in the tree abort the backup, so the copy cannot leave the world folder.
  /// </summary>
  static void NoLinks(string d){if((File.GetAttributes(d)&FileAttributes.ReparsePoint)!=0)throw new Exception("备份不支持链接目录："+d);foreach(string f in Directory.GetFiles(d))if((File.GetAttributes(f)&FileAttributes.ReparsePoint)!=0)throw new Exception("备份不支持链接文件："+f);foreach(string x in Directory.GetDirectories(d))NoLinks(x);}
- /// <summary>
- /// The world is copied to a unique temp folder and zipped from there, so the archive is built from
- /// a stable snapshot. Only the newest 30 World zips are kept, ranked by write time.
- /// </summary>
- async Task Backup(){CheckPaths();if(opt.Locked)throw new Exception("世界可能仍被正在运行的游戏使用；请先停服。若已确认，可停止服务后再次备份并绕过该检查。");string world=Path.Combine(opt.Root,"Pal","Saved","SaveGames","0");if(!Directory.Exists(world))return;Directory.CreateDirectory(Backups);string path=Path.Combine(Backups,"World_"+Stamp()+".zip");await Task.Run(()=>{var source=Path.GetFullPath(world);var temp=Path.Combine(Path.GetTempPath(),"PalworldHost_"+Stamp());if(Directory.Exists(temp))Directory.Delete(temp,true);NoLinks(source);CopyTree(source,Path.Combine(temp,"0"));File.WriteAllText(Path.Combine(temp,"backup.txt"),"createdAt "+DateTime.UtcNow.ToString("O")+"\r\nworldPath 0\r\nserverRoot "+Path.GetFullPath(opt.Root)+"\r\nincludedSecrets Level.sav,LevelMeta.sav\r\nexcluded Backup,GrowActor,StatisticsFolder,MultiPlayerServer,ExportLevel.sav,*.zip,*.tmp");if(File.Exists(path))File.Delete(path);ZipFile.CreateFromDirectory(temp,path,CompressionLevel.Optimal,false);Directory.Delete(temp,true);try{foreach(var f in new DirectoryInfo(Backups).GetFiles("World_*.zip").OrderByDescending(x=>x.LastWriteTimeUtc).Skip(30))f.Delete();}catch(Exception ex){throw new Exception("备份完成，但保留最近 30 份失败："+ex.Message);}});Log("备份完成（含 Level.sav、LevelMeta.sav，排除缓存/回档/统计和非官方备份；仅保留最近 30 份）：");Log(path);}
  void Diagnose(){var sb=new StringBuilder();sb.AppendLine("游戏连接：服务器公网 IP:"+port.Value);sb.AppendLine("云安全组 / 路由器需要放行 UDP "+port.Value);sb.AppendLine("管理 REST 端口不要映射到公网。以下结果仅说明本机情况。\n");
  foreach(var n in NetworkInterface.GetAllNetworkInterfaces().Where(x=>x.OperationalStatus==OperationalStatus.Up)){sb.AppendLine(n.Name);foreach(var a in n.GetIPProperties().UnicastAddresses.Where(x=>x.Address.AddressFamily==AddressFamily.InterNetwork))sb.AppendLine("  IPv4: "+a.Address);try{sb.AppendLine("  MTU: "+n.GetIPProperties().GetIPv4Properties().Mtu);}catch{}}
  sb.AppendLine("\n本机监听 UDP：");foreach(var e in IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners())sb.AppendLine(e.ToString());sb.AppendLine("\n本工具不自动修改 MTU。进程启动和本机监听均不等同公网可连接。");diag.Text=sb.ToString();}

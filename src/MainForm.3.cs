@@ -23,7 +23,7 @@ async Task EnsureSteamCmd(){Directory.CreateDirectory(opt.Steam);var exe=Path.Co
 /// <summary>
 /// The account pattern limits the text that reaches the SteamCMD command line to one login name.
 /// </summary>
-async Task InstallModItem(bool enable){RequireModStopped();var id=SelectedWorkshopId();var account=steamAccount.Text.Trim();if(account!=""&&!Regex.IsMatch(account,@"^[A-Za-z0-9_@.\-]{1,64}$"))throw new Exception("Steam 账号格式无效。这里只填写账号，不能填写密码。");var selected=await SteamWorkshop.Detail(id,Token);
+async Task DownloadMod(bool enable){RequireModStopped();var id=SelectedWorkshopId();var account=steamAccount.Text.Trim();if(account!=""&&!Regex.IsMatch(account,@"^[A-Za-z0-9_@.\-]{1,64}$"))throw new Exception("Steam 账号格式无效。这里只填写账号，不能填写密码。");var selected=await SteamWorkshop.Detail(id,Token);
 modDetail.Text="正在下载："+selected.Title+"\n请查看运行日志；失败后自动重试，最多 3 次。";
 await EnsureSteamCmd();
 var cache=Path.Combine(opt.Steam,@"steamapps\workshop\content\1623730",id);
@@ -55,6 +55,6 @@ await ImportPackages(new List<string>{cache},id);
 // message says so.
 if(enable){var settings=ModSettings.Load(opt.Root);var installed=ModFiles.Read(cache);try{var next=ModFiles.EnableOrder(settings.Active.Concat(new[]{installed.Package}),ModFiles.Scan(settings.Workshop));settings.Save(true,next,ModBackups);RefreshMods();Log("已下载并启用 "+installed.Package+"。点击“应用并启动服务器”后生效。");}catch(Exception e){RefreshMods();throw new Exception("下载和导入已完成，但尚未启用："+e.Message);}}
 }catch{if(previousCache!=null&&!Directory.Exists(cache))Directory.Move(previousCache,cache);throw;}}
-async Task ApplyStart(){Save();if(!File.Exists(Path.Combine(opt.Root,"PalServer.exe")))await Install();await StartServer();}
+async Task LaunchAll(){Save();if(!File.Exists(Path.Combine(opt.Root,"PalServer.exe")))await InstallGame();await StartServer();}
 }
 }

@@ -12,7 +12,7 @@ using System.Windows.Forms;
 
 namespace PalworldHost {
     public partial class MainForm : Form {
-        async Task Restart() { await StopServer(); await StartServer(); }
+        async Task Restart() { await Stop(); await StartServer(); }
         EventHandler UserAction(string title, Func<Task> fn) {
             return async (s, e) => {
                 // The busy flag drops any click that arrives while an action runs, and the finally
@@ -35,7 +35,7 @@ namespace PalworldHost {
         }
         async Task Players() { MessageBox.Show(await Api("players"), "在线玩家"); }
 
-        async Task<int> Run(string file, string args, string dir, bool elevate) {
+        async Task<int> Run(string file, string args, string dir, bool elevate = false) {
             // The runas verb needs UseShellExecute, and shell execute cannot redirect output, so
             // elevated runs produce no log lines.
             var info = new ProcessStartInfo(file, args) { WorkingDirectory = dir, UseShellExecute = elevate, CreateNoWindow = !elevate };
@@ -43,7 +43,7 @@ namespace PalworldHost {
             else { info.RedirectStandardOutput = true; info.RedirectStandardError = true; }
             var process = new Process { StartInfo = info };
             try {
-                if (!elevate) { process.OutputDataReceived += (s, e) => Log(e.Data); process.ErrorDataReceived += (s, e) => Log(e.Data); }
+                if (!elevate) { process.OutputDataReceived += (s, e) => { if (e.Data != null) Log(e.Data); }; process.ErrorDataReceived += (s, e) => { if (e.Data != null) Log(e.Data); }; }
                 process.Start(); if (!elevate) { process.BeginOutputReadLine(); process.BeginErrorReadLine(); }
                 // WaitForExit blocks, so it runs on the thread pool to keep the form responsive.
                 await Task.Run(() => process.WaitForExit());

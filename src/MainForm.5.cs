@@ -73,6 +73,7 @@ namespace PalworldHost {
       });Log("完整备份已完成："+zip);
     }
     System.Windows.Forms.Timer timer;
+    void OnUpdateTimer(System.Windows.Forms.Timer t){timer=t;Auto(t,EventArgs.Empty);}
     async void Auto(object s,EventArgs e) {
       // The first tick may use a shorter interval; every later check runs six hours apart.
       timer.Interval=6*60*60*1000;
@@ -104,21 +105,6 @@ namespace PalworldHost {
           updateInfo.Text=availableUpdate==null?"当前已是最新版本。":"发现版本 "+r.version+"（构建 "+r.build+"）\r\n"+r.notes;Log(updateInfo.Text);
         }
       }finally{if(File.Exists(file))File.Delete(file);}
-    }
-    async Task InstallUpdate(bool automatic) {
-      // It refetches only when nothing was cached and there are no unapplied edits.
-      var r=availableUpdate;if(r==null&&!dirty&&!rawDirty)await CheckUpdate(false);r=availableUpdate;
-      if(dirty||rawDirty)throw new Exception("请先应用或取消当前配置修改后再更新程序。");
-      if(r==null)throw new Exception("当前已是最新版本。");
-      if(r.fileSize>512L*1024*1024)throw new Exception("更新包超过本地安全限制。");
-      var plan=await UpdateProtocol.Prepare(Application.ExecutablePath,home,r);
-      var dir=Path.Combine(plan.stage,"work");
-      var package=Path.Combine(dir,"update.zip");var envelope=Path.Combine(dir,"envelope.json");File.WriteAllText(envelope,availableEnvelope,new UTF8Encoding(false));
-      await Download(r.file,package);UpdateProtocol.CheckSize(package,r);
-      await Task.Run(()=>UpdateProtocol.Extract(package,r,Path.Combine(dir,"verified")));
-      var psi=new ProcessStartInfo{FileName=Path.Combine(Environment.SystemDirectory,@"WindowsPowerShell\v1.0\powershell.exe"),Arguments="-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \""+plan.script+"\" -Package \""+package+"\" -Envelope \""+envelope+"\" -PublicKeyPath \""+plan.keyPath+"\" -HomeDir \""+home+"\" -Exe \""+Application.ExecutablePath+"\" -Stage \""+plan.stage+"\" -Backup \""+plan.backup+"\"",UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=home};
-      // The app exits so the script can replace the running executable.
-      Process.Start(psi);Log(automatic?"已验证更新，正在重启安装……":"已验证更新，正在安装并重启……");Application.Exit();
     }
   }
 }

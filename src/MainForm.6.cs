@@ -10,7 +10,7 @@ namespace PalworldHost {
         /// Only runs with a checked update, the server stopped and no unsaved edits. Automatic
         /// calls with nothing pending return quietly instead of throwing.
         /// </summary>
-        async Task DownloadUpdate(bool automatic) {
+        async Task InstallUpdate(bool automatic) {
             if(availableUpdate==null){ if(automatic) return; throw new Exception("请先检查更新，确认有新版本。"); }
             RequireStopped();
             if(dirty || rawDirty) throw new Exception("请先保存配置修改，再安装软件更新。");
@@ -20,9 +20,9 @@ namespace PalworldHost {
             var r=availableUpdate;var envelope=availableEnvelope;
             string dir=Path.Combine(Path.GetTempPath(),"RENNOVO-update-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(dir);string package=Path.Combine(dir,"package.zip");
             await Transfer.Download(r.download_url,package,Log,Token,900,5,r.size,true);
-            // The hash is checked before the archive is opened. The zip is then scanned within
-            // size, entry and count limits, and every entry path must pass ValidateRelative.
-            await Task.Run(()=>{if(Sha256(package)!=r.sha256)throw new Exception("更新包 SHA256 不匹配。");ZipLimits.Read(package,128L*1024*1024,2*1024*1024,10000,s=>{ValidateRelative(s.Path);return false;},true);});
+            // The size and hash are checked before the archive is opened. Extract then allows only
+            // the listed files, each with its own length and hash, into a scratch folder.
+            await Task.Run(()=>UpdateProtocol.Extract(package,r,Path.Combine(dir,"verified")));
             // The download and checks can take minutes, so cancellation and the stopped server are
             // checked again before anything is handed off.
             Token.ThrowIfCancellationRequested();RequireStopped();

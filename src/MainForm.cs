@@ -103,7 +103,7 @@ public partial class MainForm:Form
         Button(mgmt,"搜索缺失依赖",()=>SearchDependency(),false);
         // The server is started only when none is already running. Config is written after
         // validation, so an invalid mod set leaves the config file untouched.
-        Button(mgmt,"应用并启动服务器",async()=>{busy=true;try{await BackupBeforeMods();RequireModStopped();ValidateModsForStart();var c=ReadConfig();await WriteAsync();var server=Server();if(server==null)Run(c);Log("模组已校验 / 备份；游戏部署中…");}catch(Exception ex){Fail("保存模组",ex);}finally{busy=false;}},false);
+        Button(mgmt,"应用并启动服务器",async()=>{busy=true;try{await BackupBeforeMods();RequireModStopped();ValidateModsForStart();await StartServer();Log("模组已校验 / 备份；游戏部署中…");}catch(Exception ex){Fail("保存模组",ex);}finally{busy=false;}},false);
         var install=ModBar(installed,48);
         Button(install,"导入 ZIP",()=>ImportZip(),false);Button(install,"导入文件夹 / 订阅",()=>ImportFolder(),false);
         Button(install,"刷新列表",()=>Sync(RefreshMods),false);
@@ -121,10 +121,10 @@ public partial class MainForm:Form
         if(lastQuery!=modQuery.Text){searchPage=1;lastQuery=modQuery.Text;}
         // Results from the workshop search go in first. The HTML scrape below fills the grid only
         // if it is still not data-bound.
-        try{var workshopPage=searchPage;var rawQuery=modQuery.Text;WorkshopSearchPage result=await Task.Run(()=>SteamWorkshop.SearchPage(rawQuery,workshopPage));Sync(delegate{PopulateWorkshop(result);});}
+        try{var workshopPage=searchPage;var rawQuery=modQuery.Text;List<WorkshopItem> result=await SteamWorkshop.Search(rawQuery,workshopPage,Token);Sync(delegate{PopulateWorkshop(result);});}
         catch(Exception ex){Sync(()=>Log("工坊专用搜索失败："+ex.Message));}
         var url="https://steamcommunity.com/workshop/browse/?appid=1623730&browsesort=textsearch&searchtext="+Uri.EscapeDataString(modQuery.Text)+"&p="+searchPage+"&numperpage=10";
-        var html=await Http.TextAsync(url);
+        var html=await SteamWorkshop.Request(url,null,Token);
         var i=html.IndexOf("workshopItemsCtn");if(i<0)throw new Exception("Steam 搜索页格式已变化。可在浏览器搜索，或直接粘贴工坊链接。");
         // Limits parsing to the part from the item container up to </body>. A missing </body>
         // means the rest of the page is used.
@@ -149,6 +149,12 @@ public partial class MainForm:Form
         catch(Exception ex){Sync(()=>Log("搜索失败："+ex.Message+"\n"+Proxy()));}
         finally{Sync(delegate{onlineMods.Cursor=Cursors.Default;});}
     }
+    void Fail(string title,Exception ex){Log(title+"失败："+ex.Message);MessageBox.Show(ex.Message,title,MessageBoxButtons.OK,MessageBoxIcon.Warning);}
+    void Warn(string text){Log(text);MessageBox.Show(text,Text,MessageBoxButtons.OK,MessageBoxIcon.Warning);}
+    bool Confirm(string text,string title){return MessageBox.Show(text,title,MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes;}
+    static string clean(string html){return WebUtility.HtmlDecode(Regex.Replace(html,"<[^>]+>"," ")).Trim();}
+    string Proxy(){var u=WebRequest.DefaultWebProxy==null?null:WebRequest.DefaultWebProxy.GetProxy(new Uri("https://steamcommunity.com/"));return u==null||u.Host=="steamcommunity.com"?"未使用系统代理。":"系统代理："+u;}
+    void PopulateWorkshop(List<WorkshopItem> list){onlineMods.Rows.Clear();foreach(var item in list){int r=onlineMods.Rows.Add(item.Title,item.Id,"未验证；下载后按 Info.json 检查");onlineMods.Rows[r].Tag=item;}searchPageLabel.Text="第 "+searchPage+" 页";}
     string SelectedWorkshopId()
     {
         return SteamWorkshop.Id(workshopInput.Text);
@@ -156,12 +162,11 @@ public partial class MainForm:Form
     async Task OnlineDetail()
     {
         try{var id=SelectedWorkshopId();if(id.Length==0)throw new Exception("请先选择或输入工坊链接。");
-            var item=await Http.JsonAsync<WorkshopItem>("https://api.steampowered.com/IPublishedFileService/GetDetails/v1/?itemcount=1&publishedfileids%5B0%5D="+id+"&format=json");
+            var item=await SteamWorkshop.Detail(id,Token);
             // The item is checked for null before Title is read, because either may be missing
             // from the response.
             if(item==null||item.Title.Length==0)throw new Exception("未查询到该模组。");
-            var normalized=SteamWorkshop.Normalize(id,item);
-            modDetail.Text=normalized.Title+"  /  "+normalized.AuthorName+"\n创意工坊 ID："+normalized.Id+" · "+normalized.Size+"\n说明："+(normalized.Description.Length>8?normalized.Description:"作者未提供文字说明，请打开模组网页核对兼容性。");
+            modDetail.Text=item.Title+"\n创意工坊 ID："+item.Id+"\n说明："+(item.Description.Length>8?item.Description:"作者未提供文字说明，请打开模组网页核对兼容性。");
         }catch(Exception ex){Fail("查看模组详情",ex);}
     }
     void RefreshMods()
@@ -230,7 +235,7 @@ public partial class MainForm:Form
     {
         // Takes the backup before any checks, so even an operation that is later refused leaves a
         // backup behind.
-        if(busy)return;busy=true;try{await BackupBeforeMods();RequireModStopped();var m=SelectedLocal();var s=ModSettings.Load(opt.Root);
+        busy=true;try{await BackupBeforeMods();RequireModStopped();var m=SelectedLocal();var s=ModSettings.Load(opt.Root);
             if(!s.Enabled&&!Confirm("全局模组当前为关闭；启用选中模组会让所有已启用模组在下次启动时生效。是否打开开关？","启用模组"))return;
             // The row's Tag is pointed at the freshly scanned instance before refreshing, so the
             // selection lookup works on current data.
@@ -239,7 +244,7 @@ public partial class MainForm:Form
     }
     async Task DisableSelected()
     {
-        if(busy)return;busy=true;try{await BackupBeforeMods();RequireModStopped();var m=SelectedLocal();
+        busy=true;try{await BackupBeforeMods();RequireModStopped();var m=SelectedLocal();
             if(!Confirm("停用模组不删除文件："+(m.Info==null?m.Package:m.Info.ModName??m.Package)+"？","停用模组"))return;
             // Removes every copy of the package from the enabled list. Dependencies enabled along
             // with it stay enabled.
@@ -264,7 +269,7 @@ public partial class MainForm:Form
         try{
             Log("正在检查模组 ZIP：\n"+path);List<string> names;using(var archive=ZipFile.OpenRead(path))names=archive.Entries.Select(e=>e.Name).ToList();
             // Only checks that some entry is named Info.json, at any depth in the archive.
-            if(!names.Contains("Info.json"))throw new Exception("ZIP 缺少 Info.json，未安装。");await ImportPackages(new List<string>{path},"");
+            if(!names.Contains("Info.json"))throw new Exception("ZIP 缺少 Info.json，未安装。");var temp=Path.Combine(Path.GetTempPath(),"PalworldHost_"+Stamp());ModFiles.Extract(path,temp);await ImportPackages(ModFiles.FindPackages(temp),"");
         }catch(Exception ex){Fail("导入 ZIP 模组",ex);}
     }
     async Task ImportFolder()
@@ -279,22 +284,7 @@ public partial class MainForm:Form
         else if(Directory.Exists(Path.Combine(folder,"1623730")))foundation=Path.Combine(folder,"1623730");
         else throw new Exception("该目录内没有 Info.json，也不是订阅目录。");
         if(!Confirm("确认云部署加载"+(id.Length>0?"订阅 "+id:"整个模组目录")+"？本地文件不会被删除。","云部署模组"))return;
-        // The trailing "*" means "every child of this folder" to ModFiles.MoveAsync.
-        await ImportPackages(new List<string>{Path.Combine(id.Length>0?workshop:foundation,"*")},id);
-    }
-    async Task ImportPackages(List<string> packages,string id)
-    {
-        if(busy)return;busy=true;try{await BackupBeforeMods();RequireModStopped();await ModFiles.MoveAsync(packages,id);RefreshMods();
-            Log("模组已带备份移动到游戏模组目录；目录容量会自动计算且不显示空目录。需启动服务器才会部署进游戏。");
-        }catch(Exception ex){Fail("云部署模组",ex);}finally{busy=false;}
-    }
-    async Task EnsureSteamCmd()
-    {
-        string cmd=Path.Combine(steamBox.Text.Trim(),"steamcmd.exe");if(File.Exists(cmd)){Log("SteamCMD 模组加载器已就绪 / 已启动");return;}
-        Directory.CreateDirectory(steamBox.Text.Trim());string zip=Path.Combine(home,"steamcmd.zip");byte[] data;
-        try{Log("下载 SteamCMD 模组加载器…");data=await Http.BytesAsync("https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip");File.WriteAllBytes(zip,data);}
-        catch(Exception first){if(!Confirm("无法连接 SteamCMD 下载源。可能需要登录账号或开启代理。\n请尝试填写账号后重试。\n"+Proxy()+"\n\n"+first.Message+"\n\n是否立即重试？","下载 SteamCMD"))throw;data=await Http.BytesAsync("https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip");File.WriteAllBytes(zip,data);}
-        ZipHelper.Extract(data,steamBox.Text.Trim());Log("SteamCMD 模组加载器已完成 / 已启动");
+        await ImportPackages(ModFiles.FindPackages(id.Length>0?workshop:foundation),id);
     }
     string ReadLogDelta(string path,long offset)
     {
@@ -303,92 +293,5 @@ public partial class MainForm:Form
         // last 64 KB is returned: with offset 0 and a 200 KB log, reading starts at 136 KB.
         if(!File.Exists(path))return "";using(var fs=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite)){if(offset>fs.Length)offset=0;fs.Position=Math.Max(offset,fs.Length-64*1024);using(var reader=new StreamReader(fs))return reader.ReadToEnd();}
     }
-    async Task DownloadMod(bool enable)
-    {
-        var id=SteamWorkshop.Id(workshopInput.Text);if(id.Length==0)throw new Exception("请输入模组工坊链接或数字 ID。");
-        string account=string.IsNullOrWhiteSpace(steamAccount.Text)?"anonymous":steamAccount.Text.Trim();
-        // The ID and account go straight into the SteamCMD command line, so only digits, and only
-        // letters, digits and underscores, are accepted. An empty account becomes "anonymous".
-        if(!Regex.IsMatch(id,@"^\d+$")||!Regex.IsMatch(account,@"^[A-Za-z0-9_]+$"))throw new Exception("工坊 ID 或 Steam 账号含有无效字符。");
-        // SteamCMD installs into a separate "steam-empty" folder under the tool's home, and the
-        // downloaded files are moved from there into the game's mod folder.
-        await EnsureSteamCmd();string empty=Path.Combine(home,"steam-empty");Directory.CreateDirectory(empty);
-        string cmd=Path.Combine(steamBox.Text.Trim(),"steamcmd.exe"),root=Path.Combine(empty,"steamapps\\workshop");
-        Log("将下载模组内容到："+root+"\nSteamCMD 原生窗口承载下载。完成后工具自动检查 Info.json；成功才部署进游戏。");
-        const int maxTries = 3;
-        System.Diagnostics.Process process = null;
-        string log=Path.Combine(steamBox.Text.Trim(),"logs\\workshop_log.txt");
-        BeginTransfer();busy=true;
-        try {
-            for(int attempt = 1; attempt <= maxTries; attempt++)
-            {
-                Sync(delegate{Track(attempt, maxTries, 0, Token);Progress(0,0,0,Token);});
-                // Remembers the log length before this attempt, so success and failure are judged
-                // only on lines this run wrote, not on earlier runs' output.
-                long offset = File.Exists(log) ? new FileInfo(log).Length : 0;
-                long start = offset;
-                // UseShellExecute opens SteamCMD in its own visible window, so a password or Steam
-                // Guard code is typed there and never passes through this tool.
-                process = Process.Start(new ProcessStartInfo{FileName=cmd,Arguments="+@sSteamCmdForcePlatformType windows +force_install_dir \""+empty+"\" +login "+account+" +workshop_download_item 1623730 "+id+" +quit",UseShellExecute=true});
-                bool ok = false;
-                while(!process.HasExited)
-                {
-                    string delta = ReadLogDelta(log, offset);
-                    // The offset moves by characters read, not bytes. Multi-byte text can make it
-                    // lag behind the true file position, but the 64 KB tail cap keeps each read
-                    // bounded.
-                    if(delta.Length > 0){ offset += delta.Length; var p = SteamWorkshop.PercentOf(delta); if(p >= 0) Sync(delegate{ Track(attempt, maxTries, p, Token); Progress(0,0,0,Token);}); }
-                    if(Token.IsCancellationRequested) break;
-                    // Polls every 10 seconds, and wakes at once on cancel because WaitOne returns
-                    // true when the token fires.
-                    if(Token.WaitHandle.WaitOne(10000)) break;
-                }
-                string text = ReadLogDelta(log, start);
-                // Any line containing "error" or "failed" marks the attempt failed, even if the
-                // process exits with code 0.
-                bool failureEntry = Regex.IsMatch(text, @"(?im)^.*?\b(error|failed)\b.*$");
-                Match download = Regex.Match(text, @"Downloading item " + id + @"\s*(?:finished|complete)\b");
-                // Success needs all four: the process exited, exit code 0, no failure line, and
-                // SteamCMD's own "Downloading item <id> finished/complete" line. A cancelled or
-                // still-running process never counts as ok.
-                ok = process.HasExited && process.ExitCode == 0 && !failureEntry && download.Success;
-                if(Token.IsCancellationRequested)
-                {
-                    Sync(delegate{Log("下载已取消。SteamCMD 当前项目可稍后重试；按钮已释放。");});
-                    break;
-                }
-                if(ok)
-                {
-                    string folder = Path.Combine(root, "content\\1623730\\" + id);
-                    // Exit code 0 alone is not trusted. The content folder must exist at
-                    // SteamCMD's expected workshop path.
-                    if(!Directory.Exists(folder)) throw new Exception("SteamCMD 返回成功，但没有在预期位置发现模组文件： " + folder);
-                    int moved = await ModFiles.MoveAsync(new List<string>{Path.Combine(folder, "*")}, id);
-                    if(moved < 1) throw new Exception("下载完成，但没有可部署的模组文件。");
-                    RefreshMods();
-                    // Runs after the first RefreshMods so installedMods already includes the new
-                    // packages. Every package tagged with this workshop ID is enabled along with
-                    // its dependencies.
-                    if(enable){var s=ModSettings.Load(opt.Root);foreach(var m in installedMods.Where(x=>x.WorkshopId==id).ToList())s.EnableWithDependencies(m.Package,installedMods);s.Save(opt.Root);RefreshMods();}
-                    Sync(delegate{Track(maxTries, maxTries, 100, Token);Log("工坊下载完成 / 已启动（已校验归属作者与模组结构，缺少作者或不属于本模组的内容已拒绝）。");});
-                    break;
-                }
-                // The reason shown is the last non-blank log line of this attempt.
-                string why = "下载第 " + attempt + " 次未成功" + (text.Length > 0 ? (": " + text.Split('\n').LastOrDefault(line => line.Trim().Length > 0).TrimEnd()) : "") + "。";
-                if(attempt < maxTries)
-                {
-                    Sync(delegate{Log(why + " 自动重试第 " + (attempt + 1) + "/" + maxTries + " 次。");});
-                    // Waits 2 seconds before retrying. Cancelling during the wait throws
-                    // TaskCanceledException, which goes to the general handler.
-                    await Task.Delay(2000, Token);
-                    continue;
-                }
-                Sync(delegate{Log(why + " 已达重试上限。请核对 ID、登录状态和网络（仅核对兼容性，未创建下载目录）。");});
-                break;
-            }
-        }
-        catch(ObjectDisposedException) { Sync(delegate{Log((transferToken!=null&&transferToken.IsCancellationRequested)?"下载已取消。SteamCMD 当前项目可稍后重试；按钮已释放。":"SteamCMD 进程已结束。");}); }
-        catch(Exception ex) { Fail("下载工坊模组", ex); }
-        finally{busy=false;EndTransfer();Track(0,0,0,null);} }
 }
 }

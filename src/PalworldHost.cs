@@ -34,7 +34,7 @@ namespace PalworldHost {
      // Trailing spaces or dots and reserved device names are rejected because Windows trims or
      // remaps them, so the path opened would differ from the one checked.
      if(parts.Any(x=>x==".."||x.EndsWith(" ")||(x.EndsWith(".")&&x!=".")||Regex.IsMatch(x,"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(\\.|$)",RegexOptions.IgnoreCase))) throw new Exception("模组路径不安全："+relative);
-     string rf=Path.GetFullPath(root).TrimEnd('\\')+"\\", full=Path.GetFullPath(Path.Combine(root,relative));
+     string rf=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar, full=Path.GetFullPath(Path.Combine(root,relative));
      // The root gets a trailing backslash so that a sibling such as "ModsX" does not pass as
      // inside "Mods".
      if(!full.StartsWith(rf,StringComparison.OrdinalIgnoreCase)) throw new Exception("模组文件超出了目标目录。");
@@ -61,7 +61,8 @@ namespace PalworldHost {
     NoLink(root); var r=new List<LocalMod>();
     if(Directory.Exists(root)) foreach(var d in Directory.GetDirectories(root)) if(File.Exists(Path.Combine(d,"Info.json")))r.Add(Read(d));
     return r; }
-   public static bool IsWithin(string path,string root){string p=Path.GetFullPath(path).TrimEnd('\\'), rr=Path.GetFullPath(root).TrimEnd('\\');return p.Equals(rr,StringComparison.OrdinalIgnoreCase)||p.StartsWith(rr+"\\",StringComparison.OrdinalIgnoreCase);}
+   public static System.Threading.Tasks.Task CopyAsync(string source,string dest){return System.Threading.Tasks.Task.Run(()=>CopyTree(source,dest));}
+   public static bool IsWithin(string path,string root){string p=Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar), rr=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);return p.Equals(rr,StringComparison.OrdinalIgnoreCase)||p.StartsWith(rr+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);}
    public static void CopyTree(string source,string dest){
      if(IsWithin(dest,source)) throw new Exception("复制目标不能位于源模组目录内。");
      NoLink(source); NoLink(dest);
@@ -214,6 +215,15 @@ namespace PalworldHost {
     Directory.CreateDirectory(backups);if(File.Exists(PathName))File.Copy(PathName,Path.Combine(backups,"PalModSettings_"+DateTime.Now.ToString("yyyyMMdd_HHmmss_fff")+"_"+Guid.NewGuid().ToString("N")+".ini"));
     MainForm.Atomic(PathName,Render(enabled,active));
   }
+  /// <summary>
+  /// Adds the package after its dependencies, in the order ModFiles.EnableOrder gives, and switches the global flag on.
+  /// </summary>
+  public void EnableWithDependencies(string package,List<LocalMod> mods){foreach(var k in ModFiles.EnableOrder(new[]{package},mods))if(!Active.Contains(k))Active.Add(k);Enabled=true;}
+  /// <summary>
+  /// Only the global flag goes off; the enabled list and the files stay.
+  /// </summary>
+  public void DisableAll(){Enabled=false;}
+  public void Save(string server){Save(Enabled,Active,Path.Combine(server,"Mods","SettingsBackups"));}
  }
- public class WorkshopItem { public string Id,Title,Description=""; }
+ public class WorkshopItem { public string Id,Title,Description=""; public string Author,AuthorId; }
 }

@@ -19,6 +19,7 @@ namespace PalworldHost
         public MainForm(string testHome = null)
         {
             home = testHome ?? AppDomain.CurrentDomain.BaseDirectory;
+            json = new JavaScriptSerializer(); meta = new Dictionary<string, string[]>(); updateCfg = new UpdateSettings();
             Text = "幻兽帕鲁 · 中文一键开服工具 1.2 | QX8080";
             Size = new Size(1160, 800); MinimumSize = new Size(980, 680);
             StartPosition = FormStartPosition.CenterScreen; Font = new Font("Microsoft YaHei UI", 9f);
@@ -46,7 +47,7 @@ namespace PalworldHost
 
             actions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 57, Padding = new Padding(15, 8, 0, 0), BackColor = Color.White };
             Button(actions, "一键开服", async () => await LaunchAll(), true);
-            Button(actions, "安全停服", () => StopServer());
+            Button(actions, "安全停服", () => Stop());
             Button(actions, "重启服务器", async () => await Restart());
             Button(actions, "保存设置", () => { Save(); return Task.FromResult(0); });
             Button(actions, "重新载入", () => { if (Discard()) LoadConfig(); return Task.FromResult(0); });
@@ -105,8 +106,8 @@ namespace PalworldHost
                 BackColor = primary ? Color.FromArgb(29, 119, 108) : Color.FromArgb(239, 244, 246),
                 ForeColor = primary ? Color.White : Color.FromArgb(28, 48, 60)
             };
-            // Every button runs through Go, so async handlers and their failures share one path.
-            b.FlatAppearance.BorderSize = 0; b.Click += async delegate { await Go(fn); }; p.Controls.Add(b);
+            // Every button runs through UserAction, so async handlers and their failures share one path.
+            b.FlatAppearance.BorderSize = 0; b.Click += UserAction(title, fn); p.Controls.Add(b);
         }
         /// <summary>
         /// Runs the action at once on the calling thread. An exception escapes before any Task is
@@ -150,7 +151,7 @@ namespace PalworldHost
             players = new NumericUpDown { Minimum = 1, Maximum = 1000, Value = Math.Max(1, Math.Min(1000, opt.Players)), Width = 100 }; r2.Controls.Add(players);
             lobby = new CheckBox { Text = "作为社区服务器公开", AutoSize = true, Checked = opt.PublicLobby, Margin = new Padding(25, 8, 3, 3) }; r2.Controls.Add(lobby);
             port.ValueChanged += delegate { Changed(); }; players.ValueChanged += delegate { Changed(); }; lobby.CheckedChanged += delegate { Changed(); };
-            r = Row(p); Button(r, "安装 / 更新服务端", async () => await Install(), true); Button(r, "打开服务端目录", async () => await Sync(() => OpenFolder(opt.Root))); Button(r, "安装 VC++ x64 运行库", async () => await Runtime());
+            r = Row(p); Button(r, "安装 / 更新服务端", async () => await InstallGame(), true); Button(r, "打开服务端目录", async () => await Sync(() => OpenFolder(opt.Root))); Button(r, "安装 VC++ x64 运行库", async () => await InstallRuntime());
             Label(p, "更新前自动备份 Pal\\Saved。已有配置与存档不会被工具重置。\n原批处理中的自动修改网卡 MTU 已改为诊断提示，开服不自动修改整机网络。", 10);
         }
         /// <summary>
@@ -210,6 +211,7 @@ namespace PalworldHost
             // The current cell is cleared first because DataGridView refuses to hide the row that
             // holds it. An empty search matches every row, since IndexOf of "" is 0.
             show.CheckedChanged += delegate { grid.Invalidate(); }; search.TextChanged += delegate { grid.CurrentCell = null; foreach (DataGridViewRow r in grid.Rows) r.Visible = string.Join(" ", r.Cells[0].Value, r.Cells[1].Value, r.Cells[2].Value).IndexOf(search.Text, StringComparison.OrdinalIgnoreCase) >= 0; };
+            grid.CellFormatting += FormatConfigSecrets(show);
             p.Controls.Add(grid); p.Controls.Add(bar);
         }
         void BuildRaw()
@@ -232,7 +234,7 @@ namespace PalworldHost
             Label(p, "备份包含 Pal\\Saved（存档、配置、日志）与工具设置；不包含游戏程序和模组。\n备份保存在工具目录的 Backups。备份拒绝链接目录，避免递归或备份不完整。", 10);
             FlowLayoutPanel r = Row(p); Button(r, "创建完整备份 ZIP", async () => await Backup(), true); Button(r, "打开备份目录", async () => await Sync(() => OpenFolder(Backups))); Button(r, "打开存档目录", async () => await Sync(() => OpenFolder(Path.Combine(opt.Root, "Pal\\Saved\\SaveGames"))));
             Label(p, "安全管理", 18); r = Row(p);
-            Button(r, "配置安全关服", async () => await PrepareApi());
+            Button(r, "配置安全关服", async () => await AuthorizeManagement());
             Button(r, "立即保存世界", async () => await Api("save", "{}"));
             Button(r, "查询在线玩家", async () => await Players());
             Label(p, "安全关服使用本机 REST API：先保存世界，再倒计时 5 秒停服；超时不会强制结束。\n配置安全关服会启用 REST API、为空的管理员密码生成随机值，并请求管理员权限添加入站阻止规则。\n已有服务器需要停服后配置；已有管理员密码会保留。不要把管理接口端口映射到公网。\n\n恢复备份：停服 → 备份当前数据 → 将 ZIP 解压到临时目录 → 用备份中的 Pal\\Saved 替换对应目录。\n不要直接混合不同世界的存档；tool-settings.json 属于工具目录。", 10);
