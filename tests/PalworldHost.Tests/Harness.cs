@@ -89,7 +89,11 @@ namespace PalworldHost.Tests
             if (text != null) { Messages.Add((string)text.GetValue(f)); f.DialogResult = Answer; return; }
             var owner = f.GetType().GetField("owner", Any)?.GetValue(f);
             if (Pick != null && owner is FolderBrowserDialog) ((FolderBrowserDialog)owner).SelectedPath = Pick;
-            else if (Pick != null && owner is FileDialog) ((FileDialog)owner).FileName = Pick;
+            else if (Pick != null && owner is FileDialog)
+            {
+                f.Controls.OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList).Text = Pick;
+                ((Button)Find(f, "Open")).PerformClick(); return;
+            }
             f.DialogResult = Pick != null ? DialogResult.OK : DialogResult.Cancel;
         }
         public void Settle(int ms) { var end = DateTime.UtcNow.AddMilliseconds(ms); Ui.Pump(() => DateTime.UtcNow > end); }
