@@ -8,6 +8,9 @@ using System.Windows.Forms;
 namespace PalworldHost {
     static class Program {
         [STAThread]static void Main(string[] args){
+            // Waiting on SteamCMD holds pool threads while its output is read; under Mono the pool
+            // grows too slowly for the once-a-second cancel and timeout check, so a few are kept ready.
+            ThreadPool.SetMinThreads(Math.Max(8,Environment.ProcessorCount),Math.Max(8,Environment.ProcessorCount));
             // Update mode is checked first, with exactly two arguments, and runs without any
             // window setup.
             if(args.Length==2 && args[0]=="--apply-update"){Environment.ExitCode=UpdateProtocol.Apply(args[1]);return;}

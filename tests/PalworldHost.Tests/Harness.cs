@@ -23,6 +23,7 @@ namespace PalworldHost.Tests
         static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
         static Ui()
         {
+            ThreadPool.SetMinThreads(8, 8); // as Program.Main does before it builds the window
             var t = new Thread(() => { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); foreach (var a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA); t.Start();
         }
@@ -37,6 +38,11 @@ namespace PalworldHost.Tests
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!until()) { if (DateTime.UtcNow > end) throw new TimeoutException("condition not reached in " + seconds + " s"); Application.DoEvents(); Thread.Sleep(10); }
+        }
+        /// <summary>The checkout's root, which holds stubs/.</summary>
+        public static string Repo
+        {
+            get { var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); while (!Directory.Exists(Path.Combine(d.FullName, "stubs"))) d = d.Parent; return d.FullName; }
         }
         public static string Temp()
         {
@@ -79,6 +85,7 @@ namespace PalworldHost.Tests
         public App(string home = null)
         {
             Home = home ?? Ui.Temp();
+            Environment.SetEnvironmentVariable("PALHOST_STUB_LOG", Path.Combine(Home, "stub-calls.log"));
             closer.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) if (f != Form) Answer_(f); };
             closer.Start();
             Form = new MainForm(Home); Form.Show(); Ui.Pump(() => Form.Visible); Settle(300);
@@ -101,6 +108,14 @@ namespace PalworldHost.Tests
         public void Set(string name, object value) { typeof(MainForm).GetField(name, Any).SetValue(Form, value); }
         public Options Opt { get { return F<Options>("opt"); } }
         public string LogText { get { return F<RichTextBox>("log").Text; } }
+        /// <summary>What the explorer, notepad and netsh stand-ins were asked, a call a line.</summary>
+        public string StubCalls { get { var f = Path.Combine(Home, "stub-calls.log"); return File.Exists(f) ? File.ReadAllText(f) : ""; } }
+        /// <summary>Puts the SteamCMD stand-in into the SteamCMD folder the way a user does: a link named steamcmd.exe.</summary>
+        public void LinkSteamCmd()
+        {
+            Directory.CreateDirectory(Opt.Steam);
+            Process.Start("ln", "-s \"" + Path.Combine(Ui.Repo, "stubs", "steamcmd", "steamcmd.exe") + "\" \"" + Path.Combine(Opt.Steam, "steamcmd.exe") + "\"").WaitForExit();
+        }
         /// <summary>Calls a member of the form; a returned Task is awaited while messages are pumped.</summary>
         public object Call(string name, params object[] args)
         {
@@ -118,14 +133,14 @@ namespace PalworldHost.Tests
             return null;
         }
         /// <summary>Clicks a button as a user does, whatever tab holds it, and waits for its action to end.</summary>
-        public void Click(string text, double seconds = 120)
-        {
-            typeof(Control).GetMethod("OnClick", Any).Invoke(Find(text), new object[] { EventArgs.Empty });
-            Ui.Pump(() => !F<bool>("busy"), seconds); Settle(50);
-        }
+        public void Click(string text, double seconds = 120) { Press(text); Ui.Pump(() => !F<bool>("busy"), seconds); Settle(50); }
+        /// <summary>Clicks without waiting for the action to end.</summary>
+        public void Press(string text) { typeof(Control).GetMethod("OnClick", Any).Invoke(Find(text), new object[] { EventArgs.Empty }); }
         public void Dispose()
         {
             closer.Stop(); Set("dirty", false); Set("rawDirty", false); Form.Dispose();
+            foreach (var p in Process.GetProcesses()) using (p)
+                try { if (p.ProcessName.StartsWith("PalServer") && p.MainModule.FileName.StartsWith(Home)) { p.Kill(); p.WaitForExit(5000); } } catch (Exception) { }
         }
     }
 }

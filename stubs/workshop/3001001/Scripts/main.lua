@@ -1,0 +1,1 @@
+-- StubBase stand-in content

@@ -1,0 +1,1 @@
+-- StubFeature stand-in content
