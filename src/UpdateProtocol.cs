@@ -71,6 +71,8 @@ namespace PalworldHost {
     var stage=Path.Combine(Path.GetDirectoryName(planPath),"apply");Extract(plan.Package,release,stage);
     // GetProcessById throws ArgumentException when the process has already exited, which counts as
     // ready. A tool still running after 60 seconds cancels the update before any file is replaced.
+    // Under Mono a wait on a process that is not this one's child returns at once, so the manager's exit is polled for first.
+    for(var end=DateTime.UtcNow.AddSeconds(60);DateTime.UtcNow<end&&Process.GetProcesses().Any(x=>x.Id==plan.Pid);)System.Threading.Thread.Sleep(200);
     try{using(var p=Process.GetProcessById(plan.Pid)){if(!p.WaitForExit(60000))throw new Exception("管理器未退出，更新已取消。");}}catch(ArgumentException){}
     var backup=ReplaceFiles(home,stage,release);File.WriteAllText(resultPath,"更新成功："+release.version);File.WriteAllText(Path.Combine(home,"_updates","last-result.txt"),"更新成功："+release.version+"\r\n备份："+backup);
     Process.Start(new ProcessStartInfo(Path.Combine(home,"PalworldHost.exe")){WorkingDirectory=home,UseShellExecute=true});return 0;

@@ -35,7 +35,6 @@ namespace PalworldHost.Tests
             Assert.False(r.Errors.HasErrors);
             return exe;
         }
-        static int Exited() { using (var p = Process.Start("true")) { p.WaitForExit(); return p.Id; } }
         /// <summary>Clicks OK on the updater's failure box, as a user does, so its exit code can be read.</summary>
         static void CloseFailureBox() { Process.Start("xdotool", "search --sync --name ^OK$ mousemove --window %1 10 10 click 1").WaitForExit(30000); }
 
@@ -49,7 +48,7 @@ namespace PalworldHost.Tests
                 File.WriteAllText(Path.Combine(home, "update-settings.json"), UpdateProtocol.Json().Serialize(new UpdateSettings { Url = "https://localhost", PublicKey = key.ToXmlString(false) }));
                 var package = Path.Combine(work, "package.zip"); var envelope = Path.Combine(work, "manifest.json"); var plan = Path.Combine(work, "plan.json");
                 var forged = Envelope(other, NewExe(work), package, "https://localhost/package.zip");
-                File.WriteAllText(plan, UpdateProtocol.Json().Serialize(new UpdatePlan { Home = home, Package = package, Envelope = envelope, Pid = Exited() }));
+                File.WriteAllText(plan, UpdateProtocol.Json().Serialize(new UpdatePlan { Home = home, Package = package, Envelope = envelope, Pid = 0 }));
 
                 File.WriteAllText(envelope, forged);
                 var bad = System.Threading.Tasks.Task.Run(() => Ui.Exe(work, "--apply-update \"" + plan + "\"")); CloseFailureBox();
@@ -58,7 +57,10 @@ namespace PalworldHost.Tests
                 Assert.Contains("更新签名无效", File.ReadAllText(Path.Combine(work, "update-result.txt")));
 
                 File.WriteAllText(envelope, Envelope(key, Path.Combine(work, "new.exe"), package, "https://localhost/package.zip"));
+                var manager = Process.Start("sleep", "3"); // the manager, still closing when its updater starts
+                File.WriteAllText(plan, UpdateProtocol.Json().Serialize(new UpdatePlan { Home = home, Package = package, Envelope = envelope, Pid = manager.Id }));
                 Assert.Equal(0, Ui.Exe(work, "--apply-update \"" + plan + "\""));
+                Assert.True(manager.HasExited);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(work, "new.exe")), File.ReadAllBytes(exe));
                 Assert.Equal("old build", File.ReadAllText(Directory.GetFiles(Path.Combine(home, "_updates"), "PalworldHost.exe", SearchOption.AllDirectories).Single()));
                 Assert.Equal("更新成功：1.2.121", File.ReadAllText(Path.Combine(work, "update-result.txt")));
