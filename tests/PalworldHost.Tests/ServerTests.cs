@@ -89,16 +89,16 @@ namespace PalworldHost.Tests
             } });
         }
 
-        [Fact] // J14, with J11 and J29 refusing while the server runs
+        [Fact] // J14 and J20's arguments, with J11 and J29 refusing while the server runs
         public void OneClickStartInstallsAndStartsTheServerWithTheChosenArguments()
         {
             Ui.Run(() => { using (var app = new App()) {
                 app.LinkSteamCmd();
                 var port = new Random().Next(20000, 30000);
                 app.F<NumericUpDown>("port").Value = port;
-                app.F<CheckBox>("lobby").Checked = true; app.F<CheckBox>("gameApi").Checked = true;
+                app.F<CheckBox>("lobby").Checked = true; app.F<CheckBox>("gameApi").Checked = true; app.F<CheckBox>("legacy").Checked = true; app.F<NumericUpDown>("workers").Value = 4;
                 app.Click("一键开服");
-                Assert.Contains("Started with arguments: -port=" + port + " -players=32 -logformat=text -publiclobby -publicport=8211 -enable-gamedata-api", GameLog(app));
+                Assert.Contains("Started with arguments: -port=" + port + " -players=32 -logformat=text -publiclobby -publicport=8211 -enable-gamedata-api -useperfthreads -NoAsyncLoadingThread -UseMultithreadForDS -NumberOfWorkerThreadsServer=4", GameLog(app));
                 Ui.Pump(() => app.F<Label>("status").Text.StartsWith("● 服务端进程运行中"), 10);
                 app.Click("创建完整备份 ZIP");
                 Assert.Contains("请先安全停服，再进行更新、备份或配置修改。", app.Messages);
