@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -116,16 +115,8 @@ namespace PalworldHost.Tests
             Directory.CreateDirectory(Opt.Steam);
             Process.Start("ln", "-s \"" + Path.Combine(Ui.Repo, "stubs", "steamcmd", "steamcmd.exe") + "\" \"" + Path.Combine(Opt.Steam, "steamcmd.exe") + "\"").WaitForExit();
         }
-        /// <summary>Calls a member of the form; a returned Task is awaited while messages are pumped.</summary>
-        public object Call(string name, params object[] args)
-        {
-            var m = typeof(MainForm).GetMethods(Any).First(x => x.Name == name && x.GetParameters().Length == args.Length);
-            object r;
-            try { r = m.Invoke(Form, args); } catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-            var t = r as Task; if (t == null) return r;
-            Ui.Pump(() => t.IsCompleted, 240); t.GetAwaiter().GetResult();
-            return t.GetType().GetProperty("Result") != null ? t.GetType().GetProperty("Result").GetValue(t) : null;
-        }
+        /// <summary>Calls a parameterless member of the form, such as its process scan.</summary>
+        public object Call(string name) { return typeof(MainForm).GetMethod(name, Any, null, Type.EmptyTypes, null).Invoke(Form, null); }
         public Control Find(string text) { return Find(Form, text) ?? throw new ArgumentException("no control " + text); }
         static Control Find(Control c, string text)
         {
