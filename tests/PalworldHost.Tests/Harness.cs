@@ -22,7 +22,6 @@ namespace PalworldHost.Tests
         static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
         static Ui()
         {
-            ThreadPool.SetMinThreads(8, 8); // as Program.Main does before it builds the window
             var t = new Thread(() => { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); foreach (var a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA); t.Start();
         }
