@@ -73,7 +73,8 @@ namespace PalworldHost {
  /// second.
  /// </summary>
  static string Stamp(){return DateTime.Now.ToString("yyyyMMdd_HHmmss_fff")+"_"+Guid.NewGuid().ToString("N").Substring(0,6);}
- List<Process> Servers(){ var list=new List<Process>(); foreach(Process p in Process.GetProcesses()){ if(!p.ProcessName.StartsWith("PalServer",StringComparison.OrdinalIgnoreCase)){p.Dispose();continue;}
+ // A process that exits during the scan can no longer be named; it is not running, so it is skipped.
+ List<Process> Servers(){ var list=new List<Process>(); foreach(Process p in Process.GetProcesses()){ string name;try{name=p.ProcessName;}catch(InvalidOperationException){p.Dispose();continue;} if(!name.StartsWith("PalServer",StringComparison.OrdinalIgnoreCase)){p.Dispose();continue;}
  // Only PalServer processes whose executable lies under the chosen root count, so servers from
  // other folders are ignored. The trailing backslash stops a sibling folder such as "Root2" from
  // matching "Root". If any such process cannot be inspected, usually because of a privilege

@@ -13,6 +13,9 @@ namespace PalworldHost.Tests
             Ui.Run(() => { using (var app = new App()) {
                 Assert.Equal(10, app.F<TabControl>("tabs").TabPages.Count);
                 Ui.Pump(() => app.F<Label>("status").Text.StartsWith("● 服务端未运行"), 10);
+                // Other programs' processes that end in the middle of a scan are skipped, not reported as unreadable.
+                bool done = false; var churn = new System.Threading.Thread(() => { while (!done) using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("true") { UseShellExecute = false })) p.WaitForExit(); });
+                churn.Start(); try { for (int i = 0; i < 50; i++) Assert.Empty((System.Collections.IList)app.Call("Servers")); } finally { done = true; churn.Join(); }
             } });
         }
 
