@@ -88,13 +88,13 @@ namespace PalworldHost {
  Log("下载或更新帕鲁服务端…");int code=await Run(exe,"+force_install_dir "+Q(opt.Root)+" +login anonymous +app_update "+opt.App+" validate +quit",home);if(code!=0)throw new Exception("SteamCMD 失败："+code);
  // A marker file under Saved records a successful VC++ install so later updates do not prompt UAC
  // again. A nonzero exit is only logged, since a newer installed version also returns one.
- string redist=Path.Combine(opt.Root,"Redist","VC_redist.x64.exe");string old=Path.Combine(opt.Root,"Saved","palworldhost-vcredist.done");if(File.Exists(redist)&&!File.Exists(old)){Log("请确认 UAC，安装或确认服务端所需 VC++ x64 组件…");code=await Run(redist,"/passive /norestart",opt.Root,true);if(code!=0)Log("VC++ 返回 "+code+"；若已有更新版本可忽略，否则请安装微软 VC++ x64。");else{File.WriteAllText(old,DateTime.Now.ToString());}}
+ string redist=Path.Combine(opt.Root,"Redist","VC_redist.x64.exe");string old=Path.Combine(opt.Root,"Saved","palworldhost-vcredist.done");if(File.Exists(redist)&&!File.Exists(old)){Log("请确认 UAC，安装或确认服务端所需 VC++ x64 组件…");code=await Run(redist,"/passive /norestart",opt.Root,true);if(code!=0)Log("VC++ 返回 "+code+"；若已有更新版本可忽略，否则请安装微软 VC++ x64。");else{Directory.CreateDirectory(Path.GetDirectoryName(old));File.WriteAllText(old,DateTime.Now.ToString());}}
  var d=Path.Combine(opt.Root,"DefaultPalWorldSettings.ini");if(File.Exists(d)&&!File.Exists(SettingsPath)){Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));File.Copy(d,SettingsPath);}LoadConfig();Log("服务端已安装或更新。");}
  async Task StopServer(){CheckPaths();var servers=Servers();if(servers.Count==0){Log("没有发现由本工具目录启动的服务端进程。");return;}
  bool api=ini!=null&&ini.Get("RESTAPIEnabled","").Equals("True",StringComparison.OrdinalIgnoreCase);
  // The world is saved through REST first, with a 3-second pause before shutdown. The loop then
  // waits without limit until every matched process has exited.
- if(api){try{await Api("save","{}");await Task.Delay(3000);await Api("shutdown","{\"waittime\":0,\"message\":\"Shutting down\"}");}catch(Exception e){Log("REST API 停服失败，服务端可能已经退出："+e.Message);}}else Log("REST API 不可用；若服务端仍在运行，请调整世界或等待服务端自行退出。");for(int i=0;i<long.MaxValue;i++){bool all=true;foreach(var p in servers)all&=p.HasExited;if(all)break;await Task.Delay(1000);if(i>0&&i%8==0)Log("等待游戏确认退出并保存…");}
+ if(api){try{await Api("save","{}");await Task.Delay(3000);await Api("shutdown","{\"waittime\":0,\"message\":\"Shutting down\"}");}catch(Exception e){Log("REST API 停服失败，服务端可能已经退出："+e.Message);}}else Log("REST API 不可用；若服务端仍在运行，请调整世界或等待服务端自行退出。");for(int i=0;i<long.MaxValue;i++){bool all=true;foreach(var p in servers)all&=p.HasExited;if(all)break;await Task.Delay(1000);if(i>0&&i%8==0)Log("等待游戏确认退出并保存…");}foreach(var p in servers)p.Dispose();
 }
  /// <summary>
  /// Links anywhere in the tree abort the backup, so the copy cannot leave the world folder.

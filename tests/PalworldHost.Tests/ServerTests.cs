@@ -42,6 +42,11 @@ namespace PalworldHost.Tests
                 using (var z = ZipFile.OpenRead(Directory.GetFiles(Path.Combine(app.Home, "Backups"), "Palworld_*.zip").Single()))
                     Assert.NotNull(z.GetEntry("Pal/Saved/SaveGames/0/W/Level.sav"));
                 Assert.Contains(app.F<DataGridView>("grid").Rows.Cast<DataGridViewRow>(), r => (string)r.Cells[2].Value == "ServerName");
+                // The plain install also runs the server's VC++ installer once, marking it under a Saved folder it may have to create.
+                var redist = Path.Combine(app.Opt.Root, "Redist", "VC_redist.x64.exe"); Directory.CreateDirectory(Path.GetDirectoryName(redist));
+                File.WriteAllText(redist, "#!/bin/sh\nexit 0\n"); System.Diagnostics.Process.Start("chmod", "+x \"" + redist + "\"").WaitForExit();
+                var install = (System.Threading.Tasks.Task)app.Call("Install"); Ui.Pump(() => install.IsCompleted, 60); install.GetAwaiter().GetResult();
+                Assert.True(File.Exists(Path.Combine(app.Opt.Root, "Saved", "palworldhost-vcredist.done")));
             } });
         }
 
