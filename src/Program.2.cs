@@ -22,7 +22,7 @@ namespace PalworldHost {
             try{
             // The mutex name comes from a hash of the folder, which limits it to one running copy
             // per folder in this session.
-            using(var once=new Mutex(false,"Local\\PalworldHost_"+AppDomain.CurrentDomain.BaseDirectory.GetHashCode()))
+            using(var once=new Mutex(false,"Local\\PalworldHost_"+BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(AppDomain.CurrentDomain.BaseDirectory))).Replace("-","")))
             {if(!once.WaitOne(0)){MessageBox.Show("此目录的开服工具已经运行。");return;}
             // Released in finally, so even a crash inside the form lets the next start go ahead.
             try{Application.Run(new MainForm(null));}finally{once.ReleaseMutex();}}
