@@ -22,9 +22,9 @@ namespace PalworldHost {
             // NaN.
             foreach(var number in new[]{"1,B=2","1)\nOther=2","NaN"}){bool failed=false;try{Ini.ConvertValue(number,"1.0");}catch{failed=true;}check(failed,"reject number injection "+number);}
             // A unique temp folder is used so that runs do not collide.
-            string root=Path.Combine(Path.GetTempPath(),"PalworldHost_Test_"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(root);string target=Path.Combine(root,"test.ini");MainForm.Atomic(target,"original");MainForm.Atomic(target,"updated");check(File.ReadAllText(target)=="updated","atomic file replace");
+            string root=Path.Combine(Path.GetTempPath(),"PalworldHost_Test_"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(root);try{string target=Path.Combine(root,"test.ini");MainForm.Atomic(target,"original");MainForm.Atomic(target,"updated");check(File.ReadAllText(target)=="updated","atomic file replace");
             using(var form=new MainForm(Path.Combine(root,"Manager"))) form.TestConfig(check,Path.Combine(root,"服务器 空格 & 中文"));
-            File.Delete(target);
+            }finally{Directory.Delete(root,true);}
             File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"自测结果.txt"),results,Encoding.UTF8);
         }
     }
