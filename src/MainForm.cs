@@ -269,7 +269,7 @@ public partial class MainForm:Form
         try{
             Log("正在检查模组 ZIP：\n"+path);List<string> names;using(var archive=ZipFile.OpenRead(path))names=archive.Entries.Select(e=>e.Name).ToList();
             // Only checks that some entry is named Info.json, at any depth in the archive.
-            if(!names.Contains("Info.json"))throw new Exception("ZIP 缺少 Info.json，未安装。");var temp=Path.Combine(Path.GetTempPath(),"PalworldHost_"+Stamp());ModFiles.Extract(path,temp);await ImportPackages(ModFiles.FindPackages(temp),"");
+            if(!names.Contains("Info.json"))throw new Exception("ZIP 缺少 Info.json，未安装。");var temp=Path.Combine(Path.GetTempPath(),"PalworldHost_"+Stamp());try{ModFiles.Extract(path,temp);await ImportPackages(ModFiles.FindPackages(temp),"");}finally{if(Directory.Exists(temp))Directory.Delete(temp,true);}
         }catch(Exception ex){Fail("导入 ZIP 模组",ex);}
     }
     async Task ImportFolder()

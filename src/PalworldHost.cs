@@ -121,10 +121,13 @@ namespace PalworldHost {
      if(IsWithin(staging,source))throw new Exception("源模组不能包含导入暂存目录。");
      string temp=Path.Combine(staging,"new_"+Guid.NewGuid().ToString("N"));
      Directory.CreateDirectory(backupRoot);
+     // A failed import removes its staging copy.
+     try{
      CopyTree(source,temp);
      // The copy is re-read and re-validated, because the source could change between the first
      // check and the copy.
      var copied=Read(temp); if(copied.Error!=null)throw new Exception(copied.Error);
+     if(copied.Package!=incoming.Package||!copied.Server)throw new Exception("源模组在复制期间被修改，请重新导入。");
      if(!string.IsNullOrEmpty(workshopId))File.WriteAllText(Path.Combine(temp,".palhost-source.json"),Json().Serialize(new Dictionary<string,string>{{"WorkshopId",workshopId}}),new UTF8Encoding(false));
      var existing=Scan(workshop).Where(x=>x.Info!=null&&x.Package==incoming.Package).ToList();
      if(existing.Count>1)throw new Exception("发现多个同包名模组，请先处理重复包："+incoming.Package);
@@ -151,6 +154,7 @@ namespace PalworldHost {
      // staging.
      if(previous!=null){try{if(IsWithin(previous,staging)&&previous!=staging){CheckTree(previous);Directory.Delete(previous,true);} }catch{}}
      return destination;
+     }catch{if(Directory.Exists(temp))Directory.Delete(temp,true);throw;}
   }
    public static List<string> EnableOrder(IEnumerable<string> wanted,List<LocalMod> mods){
      // Grouping keeps duplicates visible, so visit can reject a package name found in more than
