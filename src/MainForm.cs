@@ -1,297 +1,259 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Net.NetworkInformation;
-using System.Web.Script.Serialization;
-using System.IO.Compression;
 using System.Drawing;
-using System.Text.RegularExpressions;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Threading;
+using System.Security.Principal;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
 namespace PalworldHost
 {
-public partial class MainForm:Form
-{
-    CancellationTokenSource transferToken;
-    Button cancelTransfer;
-    readonly string home;Options opt;Ini ini;string loaded;bool dirty,busy,loading,rawDirty;
-    Dictionary<string,string[]> meta;
-    TextBox rootBox,steamBox,search,raw;NumericUpDown port,players,workers;CheckBox lobby,legacy,gameApi;
-    RichTextBox log,diag;Label status;TabControl tabs;DataGridView grid;Panel body;FlowLayoutPanel actions;
-    readonly JavaScriptSerializer json;
-    UpdateSettings updateCfg;TextBox updateUrl,updateKey,updateInfo;CheckBox autoUpdateCheck,autoUpdateInstall;ComboBox updateChannel;
-    UpdateRelease availableUpdate;string availableEnvelope;bool updateExit,checkingUpdate;
-    string ModBackups{get{return Path.Combine(home,"ModBackups");}}
-    string SettingsPath{get{return Path.Combine(opt.Root,"Pal\\Saved\\Config\\WindowsServer\\PalWorldSettings.ini");}}
-    string ToolFile{get{return Path.Combine(home,"tool-settings.json");}}
-    /// <summary>
-    /// Falls back to CancellationToken.None before the first download, so callers can read Token
-    /// without a null check.
-    /// </summary>
-    CancellationToken Token{get{return transferToken==null?CancellationToken.None:transferToken.Token;}}
-    void InitCancel(Control header)
+    public partial class MainForm : Form
     {
-        cancelTransfer=new Button{Text="取消当前下载",Dock=DockStyle.Right,Width=130,FlatStyle=FlatStyle.Flat,Enabled=false,
-            ForeColor=Color.White,BackColor=Color.FromArgb(44,65,76)};
-        header.Controls.Add(cancelTransfer);
-        // Cancelling only signals the token and disables the button. The download loop sees it
-        // within at most 10 seconds, when its WaitOne wakes.
-        cancelTransfer.Click+=delegate{ if(transferToken!=null){transferToken.Cancel();cancelTransfer.Enabled=false;Log("已请求取消，正在结束当前下载任务……");}};
-    }
-    void BeginTransfer()
-    {
-        // Each download gets a fresh source, because a source that was cancelled once stays
-        // cancelled. The old one is disposed here, so a loop still holding its token can throw
-        // ObjectDisposedException, which DownloadMod catches.
-        if(transferToken!=null) transferToken.Dispose();
-        transferToken=new CancellationTokenSource();
-        cancelTransfer.Enabled=true;
-    }
-    void EndTransfer(){cancelTransfer.Enabled=false;}
-    TabPage modPage;TabControl modTabs;
-    TextBox modQuery,workshopInput,steamAccount;
-    DataGridView onlineMods,localMods;
-    RichTextBox modDetail,localDetail;
-    Label searchPageLabel,modSummary;
-    int searchPage=1;string lastQuery;
-    List<LocalMod> installedMods;ModSettings modSettings;
-    DataGridView ModGrid(params string[] cols)
-    {
-        var g=new DataGridView{Dock=DockStyle.Fill,ReadOnly=true,MultiSelect=false,SelectionMode=DataGridViewSelectionMode.FullRowSelect,
-            AllowUserToAddRows=false,AllowUserToDeleteRows=false,RowHeadersVisible=false,BackgroundColor=Color.White,BorderStyle=BorderStyle.None,
-            AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,AutoSizeRowsMode=DataGridViewAutoSizeRowsMode.AllCells};
-        foreach(string c in cols) g.Columns.Add(c,c);g.DefaultCellStyle.WrapMode=DataGridViewTriState.True;return g;
-    }
-    FlowLayoutPanel ModBar(Control page,int height)
-    {
-        var p=new FlowLayoutPanel{Dock=DockStyle.Top,Height=height,Padding=new Padding(0,3,0,0)};page.Controls.Add(p);return p;
-    }
-    RichTextBox ModDetails(){return new RichTextBox{Dock=DockStyle.Bottom,Height=100,ReadOnly=true,BorderStyle=BorderStyle.None,BackColor=Color.FromArgb(241,246,247),Font=new Font("Microsoft YaHei UI",9F),DetectUrls=false};}
-    void BuildMods()
-    {
-        modPage=Page("模组管理");modPage.Padding=new Padding(12);
-        modTabs=new TabControl{Dock=DockStyle.Fill};modPage.Controls.Add(modTabs);
-        var find=new TabPage("搜索与下载"){Padding=new Padding(8),BackColor=Color.White};
-        var installed=new TabPage("已安装 / 依赖"){Padding=new Padding(8),BackColor=Color.White};modTabs.TabPages.Add(find);modTabs.TabPages.Add(installed);
-        onlineMods=ModGrid("模组名称","创意工坊 ID","兼容性");onlineMods.Columns[0].FillWeight=60;onlineMods.Columns[1].FillWeight=20;onlineMods.Columns[2].FillWeight=35;find.Controls.Add(onlineMods);
-        modDetail=ModDetails();find.Controls.Add(modDetail);
-        var dl=ModBar(find,90);
-        dl.Controls.Add(new Label{Text="工坊 ID / 链接",AutoSize=true,Margin=new Padding(3,12,5,0)});
-        workshopInput=new TextBox{Width=285,Margin=new Padding(3,8,5,0)};dl.Controls.Add(workshopInput);
-        dl.Controls.Add(new Label{Text="Steam 账号（可留空）",AutoSize=true,Margin=new Padding(10,12,3,0)});
-        steamAccount=new TextBox{Width=150,Margin=new Padding(3,8,5,0)};dl.Controls.Add(steamAccount);dl.SetFlowBreak(steamAccount,true);
-        Button(dl,"下载并启用",()=>DownloadMod(true),true);Button(dl,"仅下载 / 更新",()=>DownloadMod(false),false);Button(dl,"查看详情",()=>OnlineDetail(),false);
-        Button(dl,"打开模组网页",()=>Sync(delegate{Process.Start("https://steamcommunity.com/sharedfiles/filedetails/?id="+SelectedWorkshopId());}),false);
-        var search=ModBar(find,48);modQuery=new TextBox{Width=280,Margin=new Padding(3,8,8,3)};search.Controls.Add(modQuery);
-        Button(search,"搜索",()=>SearchMods(),true);Button(search,"上一页",async()=>{if(searchPage>1){searchPage--;await SearchMods();}},false);
-        Button(search,"下一页",async()=>{searchPage++;await SearchMods();},false);
-        Button(search,"浏览器搜索",()=>Sync(delegate{Process.Start("https://steamcommunity.com/workshop/browse/?appid=1623730&searchtext="+Uri.EscapeDataString(modQuery.Text));}),false);
-        searchPageLabel=new Label{Text="第 1 页",AutoSize=true,Margin=new Padding(5,12,0,0)};search.Controls.Add(searchPageLabel);
-        find.Controls.Add(new Label{Dock=DockStyle.Top,Height=54,Text="搜索关键词、工坊 ID 或链接。下载后检查服务端兼容性；仅支持带 Info.json 的官方模组包。\n匿名下载受限时填 Steam 账号，密码与验证码在 SteamCMD 窗口输入，工具不保存密码。\n下载失败或超时自动重试，最多 3 次；可用右上角按钮取消。",ForeColor=Color.FromArgb(65,85,94)});
-        onlineMods.SelectionChanged+=delegate{ if(onlineMods.SelectedRows.Count>0){var item=onlineMods.SelectedRows[0].Tag as WorkshopItem;if(item!=null){workshopInput.Text=item.Id;modDetail.Text=item.Title+"\n创意工坊 ID："+item.Id+"\n"+(string.IsNullOrEmpty(item.Description)?"点击“查看详情”获取作者说明。搜索结果尚未验证服务端兼容性，下载后按 Info.json 检查。":item.Description);}}};
-        localMods=ModGrid("模组 / 包名","版本","启用状态","依赖 / 检查");localMods.Columns[0].FillWeight=40;localMods.Columns[1].FillWeight=15;localMods.Columns[2].FillWeight=25;localMods.Columns[3].FillWeight=65;installed.Controls.Add(localMods);
-        localDetail=ModDetails();installed.Controls.Add(localDetail);
-        var mgmt=ModBar(installed,48);
-        Button(mgmt,"启用选中（含前置）",()=>EnableSelected(),true);Button(mgmt,"停用选中",()=>DisableSelected(),false);
-        Button(mgmt,"关闭全部模组",async()=>{if(!Confirm("确认关闭全部模组？仅设置开关，不删除文件。","关闭模组"))return;busy=true;try{await BackupBeforeMods();RequireModStopped();var s=ModSettings.Load(opt.Root);s.DisableAll();s.Save(opt.Root);RefreshMods();Log("模组已全部关闭；下次启动生效。");}catch(Exception ex){Fail("关闭全部模组",ex);}finally{busy=false;}},false);
-        Button(mgmt,"搜索缺失依赖",()=>SearchDependency(),false);
-        // The server is started only when none is already running. Config is written after
-        // validation, so an invalid mod set leaves the config file untouched.
-        Button(mgmt,"应用并启动服务器",async()=>{busy=true;try{await BackupBeforeMods();RequireModStopped();ValidateModsForStart();await StartServer();Log("模组已校验 / 备份；游戏部署中…");}catch(Exception ex){Fail("保存模组",ex);}finally{busy=false;}},false);
-        var install=ModBar(installed,48);
-        Button(install,"导入 ZIP",()=>ImportZip(),false);Button(install,"导入文件夹 / 订阅",()=>ImportFolder(),false);
-        Button(install,"刷新列表",()=>Sync(RefreshMods),false);
-        Button(install,"打开模组目录",()=>Sync(delegate{OpenFolder(ModSettings.Load(opt.Root).Workshop);}),false);Button(install,"打开模组备份",()=>Sync(()=>OpenFolder(ModBackups)),false);
-        modSummary=new Label{Dock=DockStyle.Top,Height=54,ForeColor=Color.FromArgb(65,85,94),Text="安装、更新、启停前请先停服。改动先备份存档和模组配置，启动服务器后由游戏部署。"};installed.Controls.Add(modSummary);
-        localMods.SelectionChanged+=delegate{DescribeLocal();};
-        tabs.SelectedIndexChanged+=delegate{if(tabs.SelectedTab==modPage&&!busy){try{RefreshMods();}catch(Exception ex){modSummary.Text=ex.Message;}}};
-}
-    async Task SearchMods()
-    {
-        if(string.IsNullOrWhiteSpace(modQuery.Text)){Warn("请输入搜索内容。");return;}
-        try{if(onlineMods.DataSource==null)onlineMods.Rows.Clear();onlineMods.Cursor=Cursors.WaitCursor;
-        // A new query goes back to page 1. Paging only keeps its page number while the text is
-        // unchanged.
-        if(lastQuery!=modQuery.Text){searchPage=1;lastQuery=modQuery.Text;}
-        // Results from the workshop search go in first. The HTML scrape below fills the grid only
-        // if it is still not data-bound.
-        try{var workshopPage=searchPage;var rawQuery=modQuery.Text;List<WorkshopItem> result=await SteamWorkshop.Search(rawQuery,workshopPage,Token);Sync(delegate{PopulateWorkshop(result);});}
-        catch(Exception ex){Sync(()=>Log("工坊专用搜索失败："+ex.Message));}
-        var url="https://steamcommunity.com/workshop/browse/?appid=1623730&browsesort=textsearch&searchtext="+Uri.EscapeDataString(modQuery.Text)+"&p="+searchPage+"&numperpage=10";
-        var html=await SteamWorkshop.Request(url,null,Token);
-        var i=html.IndexOf("workshopItemsCtn");if(i<0)throw new Exception("Steam 搜索页格式已变化。可在浏览器搜索，或直接粘贴工坊链接。");
-        // Limits parsing to the part from the item container up to </body>. A missing </body>
-        // means the rest of the page is used.
-        int end=html.IndexOf("</body>",i);var b=html.Substring(i,Math.Max(0,(end<0?html.Length:end)-i));
-        var ids=System.Text.RegularExpressions.Regex.Matches(b,@"WorkshopItem_FileID_(\d+)");
-        if(ids.Count==0)throw new Exception("Steam 搜索页面已变化。可打开 Steam 搜索页，或直接粘贴工坊链接。");
-        var blocks=System.Text.RegularExpressions.Regex.Matches(b,@"<a\b(?=[^>]*\bclass=""[^""]*WorkshopItemPreviewHolder)[\s\S]*?(?=<a\b(?=[^>]*\bclass=""[^""]*WorkshopItemPreviewHolder)|$)");
-        // IDs and preview blocks are paired by position, so at most the smaller of the two counts,
-        // capped at 10, is used.
-        var results=new List<WorkshopItem>();int n=Math.Min(10,Math.Min(ids.Count,blocks.Count));
-        for(int k=0;k<n;k++){string id=ids[k].Groups[1].Value,block=blocks[k].Value;
-            var t=System.Text.RegularExpressions.Regex.Match(block,@"WorkshopItemTitle[^>]*>(.*?)</div>");
-            var d=System.Text.RegularExpressions.Regex.Match(block,@"class=""[^""]*WorkshopItemDescription[^""]*""[^>]*>(.*?)</div>");
-            var author=System.Text.RegularExpressions.Regex.Match(block,@"class=""[^""]*WorkshopItemAuthorName[^""]*""[^>]*>\s*<a[^>]*href=""https://steamcommunity\.com/id/(?<id>[^/]+)/myworkshopfiles/\?appid=1623730(?:""|&)[^>]*>(?<name>[^<]+)</a>");
-            // Items with no author link pointing to this game's workshop are dropped. The title
-            // falls back to the author name when no title is found.
-            if(author.Success)results.Add(new WorkshopItem{Id=id,Title=WebUtility.HtmlDecode((t.Success?t.Groups[1].Value:author.Groups["name"].Value).Trim()),Author=WebUtility.HtmlDecode(author.Groups["name"].Value.Trim()),AuthorId=author.Groups["id"].Value,Description=clean(d.Success?d.Groups[1].Value:"")});
-            else Log("已跳过无归属作者的工坊项："+id);
+        private string Backups { get { return Path.Combine(home, "Backups"); } }
+        private string LogFile { get { return Path.Combine(home, "Logs", "manager.log"); } }
+        public MainForm(string testHome = null)
+        {
+            home = testHome ?? AppDomain.CurrentDomain.BaseDirectory;
+            json = new JavaScriptSerializer(); meta = new Dictionary<string, string[]>(); updateCfg = new UpdateSettings();
+            Text = "幻兽帕鲁 · 中文一键开服工具 1.2 | QX8080";
+            Size = new Size(1160, 800); MinimumSize = new Size(980, 680);
+            StartPosition = FormStartPosition.CenterScreen; Font = new Font("Microsoft YaHei UI", 9f);
+            BackColor = Color.FromArgb(241, 244, 248);
+            AutoScaleMode = AutoScaleMode.Dpi;
+            opt = new Options { Root = Path.Combine(home, "PalServer"), Steam = Path.Combine(home, "SteamCMD") };
+            // An existing tool settings file replaces the defaults as a whole. If reading or
+            // parsing fails, the defaults built on the line above stay in use.
+            try { if (File.Exists(ToolFile)) opt = json.Deserialize<Options>(File.ReadAllText(ToolFile)); }
+            catch (Exception ex) { MessageBox.Show("工具设置读取失败，使用默认目录。\n" + ex.Message); }
+            // Only rows with exactly four tab-separated fields are kept, keyed by the first field.
+            // A later row with the same key replaces the earlier one, and any other row is
+            // skipped.
+            using(Stream s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("metadata.tsv")) using (StreamReader r = new StreamReader(s)) while(!r.EndOfStream){string[] a=r.ReadLine().Split('\t');if(a.Length==4)meta[a[0]]=a;}
+
+            Panel header = new Panel { Dock = DockStyle.Top, Height = 98, BackColor = Color.FromArgb(24, 43, 57) };
+            header.Controls.Add(new Label {
+                Text = "PALWORLD  /  幻兽帕鲁服务器控制台", ForeColor = Color.White,
+                Font = new Font(Font.FontFamily, 20, FontStyle.Bold), AutoSize = true, Location = new Point(24, 16)
+            });
+            header.Controls.Add(new Label {
+                Text = "WINDOWS 专用服务器  ·  中文配置  ·  安全关服  ·  存档备份",
+                ForeColor = Color.FromArgb(159, 204, 199), AutoSize = true, Location = new Point(27, 62)
+            });
+
+            actions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 57, Padding = new Padding(15, 8, 0, 0), BackColor = Color.White };
+            Button(actions, "一键开服", async () => await LaunchAll(), true);
+            Button(actions, "安全停服", () => Stop());
+            Button(actions, "重启服务器", async () => await Restart());
+            Button(actions, "保存设置", () => { Save(); return Task.FromResult(0); });
+            Button(actions, "重新载入", () => { if (Discard()) LoadConfig(); return Task.FromResult(0); });
+            status = new Label { Dock = DockStyle.Bottom, Height = 34, Padding = new Padding(18, 8, 0, 0), BackColor = Color.FromArgb(225, 235, 238), Text = "准备就绪" };
+            tabs = new TabControl { Dock = DockStyle.Fill, Padding = new Point(15, 9) };
+            body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14) };
+            body.Controls.Add(tabs);
+            // Docked controls are laid out from the last added to the first. So the header is
+            // placed first at the top, the actions bar goes under it, the status bar goes to the
+            // bottom, and the Fill body takes whatever space is left.
+            Controls.Add(body); Controls.Add(status); Controls.Add(actions); Controls.Add(header); InitCancel(header);
+
+            BuildHome(); BuildConfig(); BuildRaw(); BuildBackup(); BuildNetwork(); BuildLog(); BuildHelp(); BuildStartup(); BuildMods(); BuildUpdates();
+            // Configuration loads once the window is shown, so load failures are written to the
+            // visible log instead of breaking construction.
+            Shown += delegate {
+                try { LoadConfig(); Log("管理器已就绪。首次使用请安装服务端；已有服务端请选择其目录。"); }
+                catch (Exception ex) { Log(ex.Message); }
+            };
+            Timer process = new Timer { Interval = 3000 };
+            process.Tick += delegate {
+                // Polling is skipped while an operation runs, so the status line does not
+                // overwrite that operation's progress.
+                if (busy) return;
+                try {
+                    List<Process> s = Servers();
+                    status.Text = s.Count > 0
+                        ? "● 服务端进程运行中  |  " + s.Count + " 个进程  |  UDP " + opt.Port + "  |  请以实际联机确认可用"
+                        : "● 服务端未运行  |  UDP " + opt.Port + "  |  " + (dirty ? "有未保存的修改" : "准备就绪");
+                    // Every Process returned is disposed after counting, so the 3-second poll does
+                    // not accumulate handles.
+                    foreach (Process p in s) p.Dispose();
+                }
+                catch { status.Text = "无法核实进程状态，请使用相同用户权限运行"; }
+            };
+            process.Start();
+            FormClosing += delegate(object sender, FormClosingEventArgs e) {
+                // When updateExit is set, closing goes ahead without any of the prompts below.
+                if (updateExit) return;
+                if (busy) { MessageBox.Show("当前操作尚未完成，请等待结束。", Text); e.Cancel = true; return; }
+                if (!Discard()) { e.Cancel = true; return; }
+                // If the process query fails, closing is allowed rather than blocked.
+                try { if (Servers().Count > 0 && MessageBox.Show("关闭管理器后服务端继续运行，确定关闭？", Text, MessageBoxButtons.YesNo) != DialogResult.Yes) e.Cancel = true; }
+                catch { }
+            };
         }
-        if(results.Count==0){Sync(()=>{if(onlineMods.DataSource==null)onlineMods.Rows.Clear();Log("未找到带已验证归属作者的专用模组。已拒绝显示缺少作者或无法验证的项目。");});return;}
-        Sync(delegate{if(onlineMods.DataSource==null){onlineMods.Rows.Clear();foreach(var item in results){int r=onlineMods.Rows.Add(item.Title+"\n"+item.Author,item.Id,"未验证；下载后按 Info.json 检查");onlineMods.Rows[r].Tag=item;}}searchPageLabel.Text="第 "+searchPage+" 页";Log("已加载专用模组搜索结果");});}
-        catch(Exception ex){Sync(()=>Log("搜索失败："+ex.Message+"\n"+Proxy()));}
-        finally{Sync(delegate{onlineMods.Cursor=Cursors.Default;});}
-    }
-    void Fail(string title,Exception ex){Log(title+"失败："+ex.Message);MessageBox.Show(ex.Message,title,MessageBoxButtons.OK,MessageBoxIcon.Warning);}
-    void Warn(string text){Log(text);MessageBox.Show(text,Text,MessageBoxButtons.OK,MessageBoxIcon.Warning);}
-    bool Confirm(string text,string title){return MessageBox.Show(text,title,MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes;}
-    static string clean(string html){return WebUtility.HtmlDecode(Regex.Replace(html,"<[^>]+>"," ")).Trim();}
-    string Proxy(){var u=WebRequest.DefaultWebProxy==null?null:WebRequest.DefaultWebProxy.GetProxy(new Uri("https://steamcommunity.com/"));return u==null||u.Host=="steamcommunity.com"?"未使用系统代理。":"系统代理："+u;}
-    void PopulateWorkshop(List<WorkshopItem> list){onlineMods.Rows.Clear();foreach(var item in list){int r=onlineMods.Rows.Add(item.Title,item.Id,"未验证；下载后按 Info.json 检查");onlineMods.Rows[r].Tag=item;}searchPageLabel.Text="第 "+searchPage+" 页";}
-    string SelectedWorkshopId()
-    {
-        return SteamWorkshop.Id(workshopInput.Text);
-    }
-    async Task OnlineDetail()
-    {
-        try{var id=SelectedWorkshopId();if(id.Length==0)throw new Exception("请先选择或输入工坊链接。");
-            var item=await SteamWorkshop.Detail(id,Token);
-            // The item is checked for null before Title is read, because either may be missing
-            // from the response.
-            if(item==null||item.Title.Length==0)throw new Exception("未查询到该模组。");
-            modDetail.Text=item.Title+"\n创意工坊 ID："+item.Id+"\n说明："+(item.Description.Length>8?item.Description:"作者未提供文字说明，请打开模组网页核对兼容性。");
-        }catch(Exception ex){Fail("查看模组详情",ex);}
-    }
-    void RefreshMods()
-    {
-        if(localMods==null)return;
-        // The selected package is remembered across Rows.Clear so the same mod stays selected
-        // after a refresh.
-        var selected=localMods.SelectedRows.Count>0&&localMods.SelectedRows[0].Tag is LocalMod?((LocalMod)localMods.SelectedRows[0].Tag).Package:null;
-        modSettings=ModSettings.Load(opt.Root);installedMods=ModFiles.Scan(modSettings.Workshop);localMods.Rows.Clear();
-        foreach(var m in installedMods){
-            var missing=ModFiles.Missing(m,installedMods);var conflict=m.Error??(!m.Server?"不支持服务端":missing.Count>0?"缺少："+string.Join("、",missing.ToArray()):"依赖已安装；版本兼容性请核对作者说明");
-            // A package name found in more than one folder overrides any other status, since the
-            // enabled list stores packages by name and could not tell the copies apart.
-            if(installedMods.Count(x=>x.Package==m.Package)>1)conflict="重复包名，禁止启用";
-            int r=localMods.Rows.Add((m.Info==null?m.Package:m.Info.ModName)+"\n"+m.Package,
-                m.Info==null?"—":m.Info.Version,
-                modSettings.Active.Contains(m.Package)?(modSettings.Enabled?"已启用（下次启动生效）":"已勾选 / 全局关闭"):"未启用",
-                conflict);
-            localMods.Rows[r].Tag=m;if(m.Error!=null||!m.Server||missing.Count>0)localMods.Rows[r].DefaultCellStyle.ForeColor=Color.FromArgb(164,70,42);
-            if(m.Package==selected)localMods.Rows[r].Selected=true;
+        TabPage Page(string name) { TabPage p = new TabPage(name); p.BackColor = Color.White; p.Padding = new Padding(18); p.AutoScroll = true; tabs.TabPages.Add(p); return p; }
+        FlowLayoutPanel Stack(Control p) { FlowLayoutPanel f = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(3) }; p.Controls.Add(f); return f; }
+        void Label(Control p, string s, int size = 10) { p.Controls.Add(new Label { Text = s, AutoSize = true, MaximumSize = new Size(970, 0), Font = new Font(Font.FontFamily, size, size >= 16 ? FontStyle.Bold : FontStyle.Regular), Margin = new Padding(3, 5, 3, 12) }); }
+        TextBox Field(Control p, string label, string value) { Label(p, label); TextBox t = new TextBox { Text = value, Width = 820, Margin = new Padding(3, 0, 3, 12) }; p.Controls.Add(t); return t; }
+        FlowLayoutPanel Row(Control p) { FlowLayoutPanel r = new FlowLayoutPanel { AutoSize = true, MaximumSize = new Size(980, 0), Margin = new Padding(0, 8, 0, 8) }; p.Controls.Add(r); return r; }
+        void Button(Control p, string title, Func<Task> fn, bool primary = false) {
+            Button b = new Button {
+                Text = title, AutoSize = true, Height = 34, MinimumSize = new Size(110, 34),
+                FlatStyle = FlatStyle.Flat, Margin = new Padding(3, 3, 9, 3),
+                BackColor = primary ? Color.FromArgb(29, 119, 108) : Color.FromArgb(239, 244, 246),
+                ForeColor = primary ? Color.White : Color.FromArgb(28, 48, 60)
+            };
+            // Every button runs through UserAction, so async handlers and their failures share one path.
+            b.FlatAppearance.BorderSize = 0; b.Click += UserAction(title, fn); p.Controls.Add(b);
         }
-        // Lists packages that are enabled in the settings but have no files, so the user can
-        // select them and disable them.
-        var missingConfigured=modSettings.Active.Where(k=>!installedMods.Any(x=>x.Package==k)).ToList();
-        // A placeholder LocalMod with Error set lets DisableSelected remove the stale entry by
-        // package name.
-        foreach(var package in missingConfigured){int r=localMods.Rows.Add(package,"—","配置已勾选","文件缺失；可选中并停用此项");localMods.Rows[r].Tag=new LocalMod{Folder=Path.Combine(modSettings.Workshop,package),Info=new ModInfo{PackageName=package,ModName=package},Error="配置启用了此模组，但文件已缺失。可点击停用选中移除该启用记录。"};localMods.Rows[r].DefaultCellStyle.ForeColor=Color.FromArgb(164,70,42);}
-        modSummary.Text="模组目录："+modSettings.Workshop+"\n"+installedMods.Count+" 个模组；全局开关："+(modSettings.Enabled?"开启":"关闭")+(missingConfigured.Count>0?"；配置中缺失的模组："+string.Join("、",missingConfigured.ToArray()):"。启停后须重新启动服务器；安装 / 更新前自动备份。");
-        DescribeLocal();
+        /// <summary>
+        /// Runs the action at once on the calling thread. An exception escapes before any Task is
+        /// returned, and inside the async lambdas it surfaces through the await.
+        /// </summary>
+        Task Sync(Action a) { a(); return Task.FromResult(0); }
+        /// <summary>
+        /// Returns true with no prompt when nothing is unsaved.
+        /// </summary>
+        bool Discard() { return !dirty || MessageBox.Show("放弃尚未保存的修改？", Text, MessageBoxButtons.YesNo) == DialogResult.Yes; }
+        /// <summary>
+        /// Changes made while loading is set are the program's own fills, not user edits.
+        /// </summary>
+        void Changed() { if (!loading) dirty = true; }
+
+        void BuildHome()
+        {
+            FlowLayoutPanel p = Stack(Page("开服首页"));
+            Label(p, "从一座小岛开始，建立你的帕鲁世界", 20);
+            Label(p, "首次使用：选择目录 → 安装服务端 → 修改中文配置 → 配置安全关服 → 一键开服。\n帕鲁使用 Steam 匿名下载，无需填写账号或密码。", 10);
+            rootBox = Field(p, "服务端目录（包含 PalServer.exe；更换目录后点击“应用目录”）", opt.Root);
+            steamBox = Field(p, "SteamCMD 目录", opt.Steam);
+            FlowLayoutPanel r = Row(p);
+            Button(r, "选择已有服务端", async () => await Sync(delegate {
+                using (FolderBrowserDialog d = new FolderBrowserDialog { Description = "选择包含 PalServer.exe 的服务端目录", SelectedPath = opt.Root }) if (d.ShowDialog() == DialogResult.OK) rootBox.Text = d.SelectedPath;
+            }));
+            Button(r, "应用目录", async () => await Sync(delegate {
+                // Switching directories reloads the configuration, so unsaved edits would be lost
+                // without this confirmation.
+                if (!Discard()) return;
+                RequireStopped(); string root = Normalize(rootBox.Text), steam = Normalize(steamBox.Text);
+                // Both directories are normalized before the check, so a trailing backslash or a
+                // relative path cannot make the same folder look different.
+                if (root.Equals(steam, StringComparison.OrdinalIgnoreCase)) throw new Exception("SteamCMD 和服务端必须使用不同目录。"); opt.Root = root; opt.Steam = steam; SaveTool(); LoadConfig(); RefreshMods();
+            }));
+            FlowLayoutPanel r2 = Row(p); r2.Controls.Add(new Label { Text = "游戏端口 UDP", AutoSize = true, Margin = new Padding(3, 10, 8, 0) });
+            // NumericUpDown throws if Value falls outside Minimum..Maximum, so the stored value is
+            // clamped first. A saved port of 0 shows as 1, and 70000 shows as 65535.
+            port = new NumericUpDown { Minimum = 1, Maximum = 65535, Value = Math.Max(1, Math.Min(65535, opt.Port)), Width = 100 }; r2.Controls.Add(port);
+            r2.Controls.Add(new Label { Text = "最大玩家数", AutoSize = true, Margin = new Padding(25, 10, 8, 0) });
+            players = new NumericUpDown { Minimum = 1, Maximum = 1000, Value = Math.Max(1, Math.Min(1000, opt.Players)), Width = 100 }; r2.Controls.Add(players);
+            lobby = new CheckBox { Text = "作为社区服务器公开", AutoSize = true, Checked = opt.PublicLobby, Margin = new Padding(25, 8, 3, 3) }; r2.Controls.Add(lobby);
+            port.ValueChanged += delegate { Changed(); }; players.ValueChanged += delegate { Changed(); }; lobby.CheckedChanged += delegate { Changed(); };
+            r = Row(p); Button(r, "安装 / 更新服务端", async () => await InstallGame(), true); Button(r, "打开服务端目录", async () => await Sync(() => OpenFolder(opt.Root))); Button(r, "安装 VC++ x64 运行库", async () => await InstallRuntime());
+            Label(p, "更新前自动备份 Pal\\Saved。已有配置与存档不会被工具重置。\n原批处理中的自动修改网卡 MTU 已改为诊断提示，开服不自动修改整机网络。", 10);
+        }
+        /// <summary>
+        /// Relative input is resolved against the process's current directory. Quotes and line
+        /// breaks are rejected so the path cannot break out of a quoted argument. The trailing
+        /// separator is trimmed so "D:\Pal\" and "D:\Pal" compare equal.
+        /// </summary>
+        string Normalize(string p) { p = Path.GetFullPath(p.Trim()); if (p.Contains("\"") || p.Contains("\r") || p.Contains("\n")) throw new Exception("目录包含不支持的字符。"); return p.TrimEnd(Path.DirectorySeparatorChar); }
+
+        void BuildStartup()
+        {
+            FlowLayoutPanel p = Stack(Page("启动参数"));
+            Label(p, "高级启动选项", 20);
+            Label(p, "游戏端口、人数与社区服开关在首页设置。社区服公开 IP、公开端口与日志格式读取中文参数中的 PublicIP、PublicPort、LogFormatType。\n公开端口只是社区列表展示信息；实际监听端口由首页决定。", 10);
+            legacy = new CheckBox { Text = "启用旧版多线程性能参数", AutoSize = true, Checked = opt.LegacyPerfArgs, Margin = new Padding(3, 10, 3, 10) };
+            p.Controls.Add(legacy);
+            Label(p, "官方说明：1.0 及以后不设置旧版性能参数可能表现更好，默认关闭。", 10);
+            gameApi = new CheckBox { Text = "启用游戏数据 API（-enable-gamedata-api）", AutoSize = true, Checked = opt.EnableGameDataApi, Margin = new Padding(3, 10, 3, 10) };
+            p.Controls.Add(gameApi);
+            Label(p, "服务端工作线程数（0 = 不指定；需配合旧版性能参数）", 10);
+            workers = new NumericUpDown { Minimum = 0, Maximum = 256, Width = 140, Value = Math.Max(0, Math.Min(256, opt.WorkerThreads)) };
+            p.Controls.Add(workers);
+            legacy.CheckedChanged += delegate { Changed(); }; gameApi.CheckedChanged += delegate { Changed(); }; workers.ValueChanged += delegate { Changed(); };
+            Label(p, "修改后点击顶部“保存设置”，下次启动生效。已有 JSON 启动配置不会被修改，请在这里核对所需选项。", 10);
+        }
+
+        /// <summary>
+        /// The comparison is ordinal and case-sensitive, so retyping the same directory in a
+        /// different letter case still counts as changed.
+        /// </summary>
+        void CheckPaths() { if (Normalize(rootBox.Text) != opt.Root || Normalize(steamBox.Text) != opt.Steam) throw new Exception("目录已修改，请先点击“应用目录”。"); }
+
+        void SaveTool() { Directory.CreateDirectory(home); Atomic(ToolFile, json.Serialize(opt)); }
+
+        void BuildConfig()
+        {
+            TabPage p = Page("中文参数");
+            Panel bar = new Panel { Dock = DockStyle.Top, Height = 66 }; Control label = new Label { Text = "搜索中文名称 / 参数 / 分类；仅修改“当前值”。密码默认遮盖。保存后下次开服生效。", AutoSize = true, Location = new Point(0, 0) };
+            search = new TextBox { Width = 400, Location = new Point(0, 31) }; CheckBox show = new CheckBox { Text = "显示密码", AutoSize = true, Location = new Point(425, 33) };
+            bar.Controls.Add(label); bar.Controls.Add(search); bar.Controls.Add(show);
+            grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells, BackgroundColor = Color.White, BorderStyle = BorderStyle.None, SelectionMode = DataGridViewSelectionMode.CellSelect };
+            foreach (string c in new string[]{"分类","中文名称","参数","当前值","默认值","说明"}) grid.Columns.Add(c, c);
+            // Only column 3, the current value, is editable; the other columns are reference data.
+            int[] widths = {90, 150, 210, 180, 110, 360}; for (int i=0;i<6;i++) { grid.Columns[i].Width = widths[i]; grid.Columns[i].ReadOnly = i != 3; }
+            grid.Columns[5].DefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            // Editing ServerPlayerMaxNum in the grid also moves the player-count control, but only
+            // when the text parses to an integer in 1..1000. Any other value is left for the grid
+            // alone. During loading nothing is synced.
+            grid.CellValueChanged += delegate(object s, DataGridViewCellEventArgs e) { Changed(); if (!loading && e.RowIndex >= 0 && e.ColumnIndex == 3 && Convert.ToString(grid.Rows[e.RowIndex].Cells[2].Value) == "ServerPlayerMaxNum") { int requested; if (int.TryParse(Convert.ToString(grid.Rows[e.RowIndex].Cells[3].Value), out requested) && requested >= players.Minimum && requested <= players.Maximum) players.Value = requested; } };
+            // Bad cell values are swallowed instead of raising the default DataGridView error
+            // dialog.
+            grid.DataError += delegate(object s, DataGridViewDataErrorEventArgs e) { e.ThrowException = false; };
+            // Only rows tagged with this category string are masked, and only the display changes,
+            // not the stored value. The mask is capped at 12 dots, so a 20-character password
+            // shows as 12 and its length stays hidden.
+            grid.CellFormatting += delegate(object s, DataGridViewCellFormattingEventArgs e) { if (e.ColumnIndex == 3 && Convert.ToString(grid.Rows[e.RowIndex].Tag) == "所有者-令牌与稳定性-不主动关服或删存档" && !show.Checked && e.Value != null) { e.Value = new string('●', Math.Min(12, e.Value.ToString().Length)); e.FormattingApplied = true; } };
+            // The current cell is cleared first because DataGridView refuses to hide the row that
+            // holds it. An empty search matches every row, since IndexOf of "" is 0.
+            show.CheckedChanged += delegate { grid.Invalidate(); }; search.TextChanged += delegate { grid.CurrentCell = null; foreach (DataGridViewRow r in grid.Rows) r.Visible = string.Join(" ", r.Cells[0].Value, r.Cells[1].Value, r.Cells[2].Value).IndexOf(search.Text, StringComparison.OrdinalIgnoreCase) >= 0; };
+            grid.CellFormatting += FormatConfigSecrets(show);
+            p.Controls.Add(grid); p.Controls.Add(bar);
+        }
+        void BuildRaw()
+        {
+            TabPage p = Page("配置原文"); FlowLayoutPanel b = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 45 };
+            // Parsing happens before anything is replaced, so a parse exception leaves the current
+            // form data untouched. The form becomes dirty because the raw text now differs from
+            // the saved file.
+            Button(b, "将原文应用到表单", async () => await Sync(delegate { Ini x = Ini.Parse(raw.Text); ini = x; FillGrid(null); rawDirty = false; dirty = true; Log("原文已应用，请点击保存设置。"); }));
+            // Loading is raised while the text is replaced so that the TextChanged handler neither
+            // marks the raw text dirty nor flags unsaved changes.
+            Button(b, "从表单生成原文", async () => await Sync(delegate { if(rawDirty&&!Discard())return; Collect(); loading=true; raw.Text=ini.Render(); loading=false; rawDirty=false; }));
+            // Edits typed by hand mark both the raw text and the whole form as changed.
+            // Programmatic fills under loading do neither.
+            raw = new TextBox { Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font("Consolas", 10f) }; p.Controls.Add(raw); p.Controls.Add(b); raw.TextChanged += delegate { if(!loading){rawDirty=true;Changed();} };
+        }
+        void BuildBackup()
+        {
+            FlowLayoutPanel p = Stack(Page("备份与管理")); Label(p, "先安全停服，再备份世界", 20);
+            Label(p, "备份包含 Pal\\Saved（存档、配置、日志）与工具设置；不包含游戏程序和模组。\n备份保存在工具目录的 Backups。备份拒绝链接目录，避免递归或备份不完整。", 10);
+            FlowLayoutPanel r = Row(p); Button(r, "创建完整备份 ZIP", async () => await Backup(), true); Button(r, "打开备份目录", async () => await Sync(() => OpenFolder(Backups))); Button(r, "打开存档目录", async () => await Sync(() => OpenFolder(Path.Combine(opt.Root, "Pal\\Saved\\SaveGames"))));
+            Label(p, "安全管理", 18); r = Row(p);
+            Button(r, "配置安全关服", async () => await AuthorizeManagement());
+            Button(r, "立即保存世界", async () => await Api("save", "{}"));
+            Button(r, "查询在线玩家", async () => await Players());
+            Label(p, "安全关服使用本机 REST API：先保存世界，再倒计时 5 秒停服；超时不会强制结束。\n配置安全关服会启用 REST API、为空的管理员密码生成随机值，并请求管理员权限添加入站阻止规则。\n已有服务器需要停服后配置；已有管理员密码会保留。不要把管理接口端口映射到公网。\n\n恢复备份：停服 → 备份当前数据 → 将 ZIP 解压到临时目录 → 用备份中的 Pal\\Saved 替换对应目录。\n不要直接混合不同世界的存档；tool-settings.json 属于工具目录。", 10);
+        }
+        void BuildNetwork()
+        {
+            TabPage p = Page("网络诊断"); FlowLayoutPanel r = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 48 };
+            Button(r, "刷新诊断", async () => await Sync(Diagnose)); Button(r, "放行游戏 UDP 端口", async () => await Firewall(false, 8212));
+            diag = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = Color.FromArgb(246, 249, 250), Font = new Font("Microsoft YaHei UI", 10f) }; p.Controls.Add(diag); p.Controls.Add(r);
+        }
+        void BuildLog()
+        {
+            TabPage p = Page("运行日志"); FlowLayoutPanel r = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 48 };
+            Button(r, "打开游戏日志目录", async () => await Sync(() => OpenFolder(Path.Combine(opt.Root, "Pal\\Saved\\Logs"))));
+            Button(r, "打开工具日志目录", async () => await Sync(() => OpenFolder(Path.GetDirectoryName(LogFile))));
+            // The newest log is chosen by last write time. The path is passed through Q so spaces
+            // do not split it into several arguments.
+            Button(r, "查看最新游戏日志", async () => await Sync(delegate { string d = Path.Combine(opt.Root, "Pal\\Saved\\Logs"); if (!Directory.Exists(d)) throw new Exception("游戏尚未生成日志。"); FileInfo f = new DirectoryInfo(d).GetFiles("*.log").OrderByDescending(x => x.LastWriteTime).FirstOrDefault(); if (f == null) throw new Exception("尚无日志文件。"); Process.Start("notepad.exe", Q(f.FullName)); }));
+            log = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BackColor = Color.FromArgb(23, 37, 47), ForeColor = Color.FromArgb(196, 221, 217), Font = new Font("Consolas", 10f), BorderStyle = BorderStyle.None }; p.Controls.Add(log); p.Controls.Add(r);
+        }
     }
-    LocalMod SelectedLocal()
-    {
-        if(localMods.SelectedRows.Count==0||!(localMods.SelectedRows[0].Tag is LocalMod))throw new Exception("请先选择一个已安装的模组。");
-        return (LocalMod)localMods.SelectedRows[0].Tag;
-    }
-    void DescribeLocal()
-    {
-        if(localMods.SelectedRows.Count==0){localDetail.Text="选择模组查看依赖、来源和部署记录。";return;}
-        LocalMod m=localMods.SelectedRows[0].Tag as LocalMod;if(m==null)return;if(m.Info==null){localDetail.Text=m.Error;return;}
-        var missing=ModFiles.Missing(m,installedMods);var record=Path.Combine(opt.Root,"Mods","ManagedMods",m.Package,"InstallManifest.json");
-        localDetail.Text=(m.Info.ModName??m.Package)+"  /  "+m.Package+"\n作者："+m.Info.Author+"  版本："+m.Info.Version+"  最低游戏修订号："+(m.Info.MinRevision.HasValue?m.Info.MinRevision.Value.ToString():"作者未声明")+"\n依赖："+string.Join("、",m.Info.Dependencies??new string[0])+"\n"+(missing.Count>0?"缺失依赖："+string.Join("、",missing.ToArray()):"前置文件已安装；启用时会按依赖顺序启用。")+"\n来源工坊 ID："+(m.WorkshopId==""?"本地导入 / 未记录":m.WorkshopId)+"\n"+(File.Exists(record)?"发现游戏部署记录（不代表当前进程已加载最新版本）。":"尚无游戏部署记录；保存启用后启动服务器部署。")+"\n"+(m.Error??(m.Server?"已声明服务端支持；客户端是否也需安装请看作者说明。":"仅客户端模组，不能在本工具启用。"));
-    }
-    void ValidateModsForStart()
-    {
-        var s=ModSettings.Load(opt.Root);
-        if(!s.Enabled)return;
-        // Only checks dependency order, with no result kept; a problem shows up as an exception
-        // that stops the start. Skipped while the global mod switch is off.
-        ModFiles.EnableOrder(s.Active,ModFiles.Scan(s.Workshop));
-    }
-    void RequireModStopped(){CheckPaths();RequireStopped();ModFiles.NoLink(Path.Combine(opt.Root,"Mods"));ModFiles.NoLink(ModBackups);}
-    async Task BackupBeforeMods()
-    {
-        if(!Directory.Exists(opt.Root))return;
-        // Each backup gets its own timestamped folder, one per second. Two backups in the same
-        // second share a folder, which is why the saves zip is deleted before it is recreated.
-        string dir=Path.Combine(ModBackups,DateTime.Now.ToString("yyyyMMdd-HHmmss"));Directory.CreateDirectory(dir);
-        // Refuses to copy if the Mods folder is a link, so the backup cannot follow it somewhere
-        // else.
-        ModFiles.NoLink(Path.Combine(opt.Root,"Mods"));string mods=Path.Combine(opt.Root,"Mods");
-        if(Directory.Exists(mods)){string manifest=Path.Combine(mods,"ManagedMods");if(Directory.Exists(manifest))await ModFiles.CopyAsync(manifest,Path.Combine(dir,"ManagedMods"));string pal=Path.Combine(mods,"PalModSettings.ini");if(File.Exists(pal))File.Copy(pal,Path.Combine(dir,"PalModSettings.ini"),true);}
-        if(Directory.Exists(opt.Saves)){string zip=Path.Combine(dir,"saves.zip");if(File.Exists(zip))File.Delete(zip);ZipFile.CreateFromDirectory(opt.Saves,zip,CompressionLevel.Optimal,false);}
-        Log("已创建安装 / 启停前模组备份："+dir);
-    }
-    async Task EnableSelected()
-    {
-        // Takes the backup before any checks, so even an operation that is later refused leaves a
-        // backup behind.
-        busy=true;try{await BackupBeforeMods();RequireModStopped();var m=SelectedLocal();var s=ModSettings.Load(opt.Root);
-            if(!s.Enabled&&!Confirm("全局模组当前为关闭；启用选中模组会让所有已启用模组在下次启动时生效。是否打开开关？","启用模组"))return;
-            // The row's Tag is pointed at the freshly scanned instance before refreshing, so the
-            // selection lookup works on current data.
-            s.EnableWithDependencies(m.Package,installedMods);s.Save(opt.Root);if(localMods.SelectedRows.Count>0)localMods.SelectedRows[0].Tag=installedMods.First(x=>x.Package==m.Package);RefreshMods();
-            Log("模组已加入启用列表 / 前置已按依赖顺序启用；请启动服务器部署。");}catch(Exception ex){Fail("启用模组",ex);}finally{busy=false;}
-    }
-    async Task DisableSelected()
-    {
-        busy=true;try{await BackupBeforeMods();RequireModStopped();var m=SelectedLocal();
-            if(!Confirm("停用模组不删除文件："+(m.Info==null?m.Package:m.Info.ModName??m.Package)+"？","停用模组"))return;
-            // Removes every copy of the package from the enabled list. Dependencies enabled along
-            // with it stay enabled.
-            var s=ModSettings.Load(opt.Root);s.Active.RemoveAll(x=>x==m.Package);s.Save(opt.Root);RefreshMods();Log("模组已从启用列表移除；请启动服务器部署。");
-        }catch(Exception ex){Fail("停用模组",ex);}finally{busy=false;}
-    }
-    async Task SearchDependency()
-    {
-        try{var l=SelectedLocal();if(l.Info==null||l.Info.Dependencies==null||l.Info.Dependencies.Length==0)throw new Exception("该模组没有声明依赖。");
-            var s=new HashSet<string>(installedMods.Select(x=>x.Package));var missing=l.Info.Dependencies.Where(x=>!s.Contains(x)).ToList();
-            // Checks a fresh scan as well, because installedMods may be stale if files changed
-            // since the last refresh.
-            var all=ModFiles.Scan(ModSettings.Load(opt.Root).Workshop);missing=missing.Where(x=>!all.Any(y=>y.Package==x)).ToList();
-            if(missing.Count==0)Log("所有声明依赖均已安装；启用前请确认版本互相兼容。");
-            else Log("缺失前置："+string.Join("、",missing.ToArray())+"。可逐个下载对应 ID 后再启用。");
-        }catch(Exception ex){Fail("依赖搜索",ex);}
-    }
-    async Task ImportZip()
-    {
-        var dialog=new OpenFileDialog{Filter="模组包(*.zip)|*.zip",CheckFileExists=true};if(dialog.ShowDialog(this)!=DialogResult.OK)return;
-        string path=Path.GetFullPath(dialog.FileName);
-        try{
-            Log("正在检查模组 ZIP：\n"+path);List<string> names;using(var archive=ZipFile.OpenRead(path))names=archive.Entries.Select(e=>e.Name).ToList();
-            // Only checks that some entry is named Info.json, at any depth in the archive.
-            if(!names.Contains("Info.json"))throw new Exception("ZIP 缺少 Info.json，未安装。");var temp=Path.Combine(Path.GetTempPath(),"PalworldHost_"+Stamp());try{ModFiles.Extract(path,temp);await ImportPackages(ModFiles.FindPackages(temp),"");}finally{if(Directory.Exists(temp))Directory.Delete(temp,true);}
-        }catch(Exception ex){Fail("导入 ZIP 模组",ex);}
-    }
-    async Task ImportFolder()
-    {
-        var dialog=new FolderBrowserDialog{Description="选择模组文件夹，或 Steam 工坊订阅目录 1623730\\创意工坊\\<ID>"};if(dialog.ShowDialog(this)!=DialogResult.OK)return;
-        string folder=dialog.SelectedPath,id="";if(File.Exists(Path.Combine(folder,"Info.json"))){await ImportPackages(new List<string>{folder},"");return;}
-        string workshop=Path.GetDirectoryName(folder),foundation=Path.GetDirectoryName(workshop);
-        // A folder whose parent is named 1623730 is treated as a single subscription, and the
-        // folder name becomes the workshop ID. A folder that contains 1623730 imports every
-        // subscription inside it.
-        if(string.Equals(Path.GetFileName(workshop),"1623730",StringComparison.OrdinalIgnoreCase)){foundation=workshop;workshop=folder;id=Path.GetFileName(folder);}
-        else if(Directory.Exists(Path.Combine(folder,"1623730")))foundation=Path.Combine(folder,"1623730");
-        else throw new Exception("该目录内没有 Info.json，也不是订阅目录。");
-        if(!Confirm("确认云部署加载"+(id.Length>0?"订阅 "+id:"整个模组目录")+"？本地文件不会被删除。","云部署模组"))return;
-        await ImportPackages(ModFiles.FindPackages(id.Length>0?workshop:foundation),id);
-    }
-    string ReadLogDelta(string path,long offset)
-    {
-        // Tails the SteamCMD log without locking it, since SteamCMD keeps the file open. If the
-        // log shrank below the offset it was rewritten, so reading restarts from 0. At most the
-        // last 64 KB is returned: with offset 0 and a 200 KB log, reading starts at 136 KB.
-        if(!File.Exists(path))return "";using(var fs=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite)){if(offset>fs.Length)offset=0;fs.Position=Math.Max(offset,fs.Length-64*1024);using(var reader=new StreamReader(fs))return reader.ReadToEnd();}
-    }
-}
 }
