@@ -23,10 +23,7 @@ namespace PalworldHost
             // Timeout does not apply to the asynchronous GetRequestStreamAsync and
             // GetResponseAsync calls, so this linked source aborts the request after 30 seconds or
             // when the caller cancels.
-            using (CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[]
-            {
-                cancel
-            }))
+            using (CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancel))
             {
                 timeout.CancelAfter(30000);
                 // Abort makes the pending await fail with a WebException, which the catch below
@@ -40,7 +37,7 @@ namespace PalworldHost
                             req.Method = "POST";
                             req.ContentType = "application/x-www-form-urlencoded";
                             byte[] body = Encoding.UTF8.GetBytes(data);
-                            req.ContentLength = (long)body.Length;
+                            req.ContentLength = body.Length;
                             using (Stream requestStream = await req.GetRequestStreamAsync())
                             {
                                 await requestStream.WriteAsync(body, 0, body.Length);
@@ -91,26 +88,25 @@ namespace PalworldHost
         public static List<WorkshopItem> ParseSearch(string html)
         {
             List<WorkshopItem> list = new List<WorkshopItem>();
-            HashSet<string> hashSet = new HashSet<string>();
-            Regex regex = new Regex("<a\\b[^>]*href\\s*=\\s*[\"']https://steamcommunity\\.com/sharedfiles/filedetails/\\?id=(\\d+)[^\"']*[\"'][^>]*>(.*?)</a>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-            Regex regex2 = new Regex("\\balt=[\"']([^\"']*)[\"']", RegexOptions.IgnoreCase);
-            foreach (object obj in regex.Matches(html))
+            HashSet<string> seen = new HashSet<string>();
+            Regex link = new Regex("<a\\b[^>]*href\\s*=\\s*[\"']https://steamcommunity\\.com/sharedfiles/filedetails/\\?id=(\\d+)[^\"']*[\"'][^>]*>(.*?)</a>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            Regex alt = new Regex("\\balt=[\"']([^\"']*)[\"']", RegexOptions.IgnoreCase);
+            foreach (Match match in link.Matches(html))
             {
-                Match match = (Match)obj;
-                string value = match.Groups[1].Value;
-                string value2 = match.Groups[2].Value;
-                Match match2 = regex2.Match(value2);
+                string id = match.Groups[1].Value;
+                string inner = match.Groups[2].Value;
+                Match image = alt.Match(inner);
                 // Thumbnail links carry the title in the image's alt attribute. Text links have
                 // their inner tags stripped instead.
-                string text = match2.Success ? match2.Groups[1].Value : Regex.Replace(value2, "<[^>]+>", "");
+                string text = image.Success ? image.Groups[1].Value : Regex.Replace(inner, "<[^>]+>", "");
                 text = WebUtility.HtmlDecode(text).Trim();
                 // Anchors whose title is empty are dropped, and an id seen before is kept only
                 // from its first link.
-                if (text.Length > 0 && hashSet.Add(value))
+                if (text.Length > 0 && seen.Add(id))
                 {
                     list.Add(new WorkshopItem
                     {
-                        Id = value,
+                        Id = id,
                         Title = text
                     });
                 }
@@ -143,37 +139,36 @@ namespace PalworldHost
 
         public static WorkshopItem ParseDetail(string data, string id)
         {
-            Dictionary<string, object> dictionary = ModFiles.Json().Deserialize<Dictionary<string, object>>(data);
-            Dictionary<string, object> dictionary2 = (Dictionary<string, object>)dictionary["response"];
-            System.Collections.IEnumerable enumerable = (System.Collections.IEnumerable)dictionary2["publishedfiledetails"];
-            foreach (object obj in enumerable)
+            Dictionary<string, object> root = ModFiles.Json().Deserialize<Dictionary<string, object>>(data);
+            Dictionary<string, object> response = (Dictionary<string, object>)root["response"];
+            System.Collections.IEnumerable details = (System.Collections.IEnumerable)response["publishedfiledetails"];
+            foreach (Dictionary<string, object> detail in details)
             {
-                Dictionary<string, object> dictionary3 = (Dictionary<string, object>)obj;
                 // Only the entry whose id matches is checked. If none matches, the loop ends and
                 // the throw after it runs.
-                if (Convert.ToString(dictionary3["publishedfileid"]) == id)
+                if (Convert.ToString(detail["publishedfileid"]) == id)
                 {
-                    if (Convert.ToInt32(dictionary3["result"]) != 1)
+                    if (Convert.ToInt32(detail["result"]) != 1)
                     {
                         throw new Exception("模组不存在、已隐藏或无权访问。");
                     }
                     // This is the same app id that the browse search uses, so an item from another
                     // game is rejected here.
-                    if (Convert.ToInt32(dictionary3["consumer_app_id"]) != 1623730)
+                    if (Convert.ToInt32(detail["consumer_app_id"]) != 1623730)
                     {
                         throw new Exception("这个创意工坊条目不属于幻兽帕鲁。");
                     }
                     // The banned field is treated as optional, and a missing field counts as not
                     // banned.
-                    if (dictionary3.ContainsKey("banned") && Convert.ToInt32(dictionary3["banned"]) != 0)
+                    if (detail.ContainsKey("banned") && Convert.ToInt32(detail["banned"]) != 0)
                     {
                         throw new Exception("此创意工坊条目已被禁用。");
                     }
                     return new WorkshopItem
                     {
                         Id = id,
-                        Title = Convert.ToString(dictionary3["title"]),
-                        Description = Convert.ToString(dictionary3["description"])
+                        Title = Convert.ToString(detail["title"]),
+                        Description = Convert.ToString(detail["description"])
                     };
                 }
             }
