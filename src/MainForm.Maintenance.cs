@@ -94,14 +94,14 @@ namespace PalworldHost {
       var temp=Path.Combine(home,"_updates");Directory.CreateDirectory(temp);
       var file=Path.Combine(temp,"check-"+Guid.NewGuid().ToString("N")+".json");
       try{
-        await Transfer.Download(profile.Url+"/api.php?app=palworld-host&channel="+Uri.EscapeDataString(profile.Channel),file,Log,background?System.Threading.CancellationToken.None:Token,60,5,2*1024*1024,true);
+        await Transfer.Download(profile.Url+"/api.php?app="+UpdateProtocol.AppId+"&channel="+Uri.EscapeDataString(profile.Channel),file,Log,background?System.Threading.CancellationToken.None:Token,60,5,2*1024*1024,true);
         // The size is checked again after download, with the same 2 MiB cap.
         var info=new FileInfo(file);if(info.Length>2*1024*1024)throw new Exception("更新接口返回内容过大。");
         var text=File.ReadAllText(file);var r=UpdateProtocol.Verify(text,profile);
         // The result is applied only if the settings object was not replaced during the download.
         if(object.ReferenceEquals(profile,updateCfg)){
           // An update counts only when its build is above 120.
-          availableUpdate=r.build>120?r:null;availableEnvelope=text;
+          availableUpdate=r.build>UpdateProtocol.Build?r:null;availableEnvelope=text;
           updateInfo.Text=availableUpdate==null?"当前已是最新版本。":"发现版本 "+r.version+"（构建 "+r.build+"）\r\n"+r.notes;Log(updateInfo.Text);
         }
       }finally{if(File.Exists(file))File.Delete(file);}
