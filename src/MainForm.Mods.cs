@@ -276,15 +276,15 @@ public partial class MainForm:Form
     {
         var dialog=new FolderBrowserDialog{Description="选择模组文件夹，或 Steam 工坊订阅目录 1623730\\创意工坊\\<ID>"};if(dialog.ShowDialog(this)!=DialogResult.OK)return;
         string folder=dialog.SelectedPath,id="";if(File.Exists(Path.Combine(folder,"Info.json"))){await ImportPackages(new List<string>{folder},"");return;}
-        string workshop=Path.GetDirectoryName(folder),foundation=Path.GetDirectoryName(workshop);
+        string workshop=Path.GetDirectoryName(folder),content=Path.GetDirectoryName(workshop);
         // A folder whose parent is named 1623730 is treated as a single subscription, and the
         // folder name becomes the workshop ID. A folder that contains 1623730 imports every
         // subscription inside it.
-        if(string.Equals(Path.GetFileName(workshop),"1623730",StringComparison.OrdinalIgnoreCase)){foundation=workshop;workshop=folder;id=Path.GetFileName(folder);}
-        else if(Directory.Exists(Path.Combine(folder,"1623730")))foundation=Path.Combine(folder,"1623730");
+        if(string.Equals(Path.GetFileName(workshop),"1623730",StringComparison.OrdinalIgnoreCase)){content=workshop;workshop=folder;id=Path.GetFileName(folder);}
+        else if(Directory.Exists(Path.Combine(folder,"1623730")))content=Path.Combine(folder,"1623730");
         else throw new Exception("该目录内没有 Info.json，也不是订阅目录。");
         if(!Confirm("确认云部署加载"+(id.Length>0?"订阅 "+id:"整个模组目录")+"？本地文件不会被删除。","云部署模组"))return;
-        await ImportPackages(ModFiles.FindPackages(id.Length>0?workshop:foundation),id);
+        await ImportPackages(ModFiles.FindPackages(id.Length>0?workshop:content),id);
     }
     string ReadLogDelta(string path,long offset)
     {

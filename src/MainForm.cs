@@ -67,8 +67,8 @@ namespace PalworldHost
                 try { LoadConfig(); Log("管理器已就绪。首次使用请安装服务端；已有服务端请选择其目录。"); }
                 catch (Exception ex) { Log(ex.Message); }
             };
-            Timer process = new Timer { Interval = 3000 };
-            process.Tick += delegate {
+            Timer poll = new Timer { Interval = 3000 };
+            poll.Tick += delegate {
                 // Polling is skipped while an operation runs, so the status line does not
                 // overwrite that operation's progress.
                 if (busy) return;
@@ -83,7 +83,7 @@ namespace PalworldHost
                 }
                 catch { status.Text = "无法核实进程状态，请使用相同用户权限运行"; }
             };
-            process.Start();
+            poll.Start();
             FormClosing += delegate(object sender, FormClosingEventArgs e) {
                 // When updateExit is set, closing goes ahead without any of the prompts below.
                 if (updateExit) return;
