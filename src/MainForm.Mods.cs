@@ -121,7 +121,7 @@ public partial class MainForm:Form
         if(lastQuery!=modQuery.Text){searchPage=1;lastQuery=modQuery.Text;}
         // Results from the workshop search go in first. The HTML scrape below fills the grid only
         // if it is still not data-bound.
-        try{var workshopPage=searchPage;var rawQuery=modQuery.Text;List<WorkshopItem> result=await SteamWorkshop.Search(rawQuery,workshopPage,Token);Sync(delegate{PopulateWorkshop(result);});}
+        try{List<WorkshopItem> result=await SteamWorkshop.Search(modQuery.Text,searchPage,Token);Sync(delegate{PopulateWorkshop(result);});}
         catch(Exception ex){Sync(()=>Log("工坊专用搜索失败："+ex.Message));}
         var url="https://steamcommunity.com/workshop/browse/?appid=1623730&browsesort=textsearch&searchtext="+Uri.EscapeDataString(modQuery.Text)+"&p="+searchPage+"&numperpage=10";
         var html=await SteamWorkshop.Request(url,null,Token);

@@ -34,10 +34,10 @@ namespace PalworldHost {
      // Trailing spaces or dots and reserved device names are rejected because Windows trims or
      // remaps them, so the path opened would differ from the one checked.
      if(parts.Any(x=>x==".."||x.EndsWith(" ")||(x.EndsWith(".")&&x!=".")||Regex.IsMatch(x,"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(\\.|$)",RegexOptions.IgnoreCase))) throw new Exception("模组路径不安全："+relative);
-     string rf=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar, full=Path.GetFullPath(Path.Combine(root,relative));
+     string rootPrefix=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar, full=Path.GetFullPath(Path.Combine(root,relative));
      // The root gets a trailing backslash so that a sibling such as "ModsX" does not pass as
      // inside "Mods".
-     if(!full.StartsWith(rf,StringComparison.OrdinalIgnoreCase)) throw new Exception("模组文件超出了目标目录。");
+     if(!full.StartsWith(rootPrefix,StringComparison.OrdinalIgnoreCase)) throw new Exception("模组文件超出了目标目录。");
      NoLink(full);
      return full;
    }

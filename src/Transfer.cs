@@ -24,7 +24,7 @@ namespace PalworldHost
                 try{ WebResponse resp=await req.GetResponseAsync();
                     using(resp) using(Stream src=resp.GetResponseStream()) using(FileStream dst=new FileStream(part,FileMode.CreateNew,FileAccess.Write,FileShare.None,81920,true))
                     { if(resp.ContentLength>maxBytes) throw new PermanentFailure("下载文件超过允许大小。"); HttpWebResponse redirect=resp as HttpWebResponse; if(redirect!=null&&redirect.StatusCode>=HttpStatusCode.Ambiguous) throw new PermanentFailure("更新下载不允许重定向，请检查网站地址。");
-                        long read=0; int lastPercent=-10; byte[]buf=new byte[81920]; int n2; while((n2=await src.ReadAsync(buf,0,buf.Length,cts.Token))>0) { read+=n2; if(read>maxBytes) throw new PermanentFailure("下载文件超过允许大小。"); await dst.WriteAsync(buf,0,n2,cts.Token); if(resp.ContentLength>0) { int percent=(int)(read*100/resp.ContentLength); if(percent>=lastPercent+10){ lastPercent=percent; log("下载进度 "+percent+"%"); } } }
+                        long read=0; int lastPercent=-10; byte[]buf=new byte[81920]; int count; while((count=await src.ReadAsync(buf,0,buf.Length,cts.Token))>0) { read+=count; if(read>maxBytes) throw new PermanentFailure("下载文件超过允许大小。"); await dst.WriteAsync(buf,0,count,cts.Token); if(resp.ContentLength>0) { int percent=(int)(read*100/resp.ContentLength); if(percent>=lastPercent+10){ lastPercent=percent; log("下载进度 "+percent+"%"); } } }
                         // An empty body or a byte count that differs from Content-Length counts as
                         // a transient fault and is retried. A length of -1 (unknown) skips the
                         // count check.
@@ -47,9 +47,9 @@ namespace PalworldHost
             // so a long run keeps only recent output for the error scan.
             DataReceivedEventHandler h=delegate(object s,DataReceivedEventArgs e){ if(e.Data==null)return; lock(gate){ last=DateTime.UtcNow; if(output.Length>500000) output.Remove(0,100000); output.AppendLine(e.Data);} log(e.Data);};
             using(Process p=new Process()) { p.StartInfo=psi; if(!interactive){p.OutputDataReceived+=h;p.ErrorDataReceived+=h;} p.Start(); if(!interactive){p.BeginOutputReadLine();p.BeginErrorReadLine();}
-                Task exitTask=Task.Run(delegate(){p.WaitForExit();}); DateTime start=DateTime.UtcNow; bool canceled=false,timedOut=false; DateTime au;
+                Task exitTask=Task.Run(delegate(){p.WaitForExit();}); DateTime start=DateTime.UtcNow; bool canceled=false,timedOut=false; DateTime lastOutput;
                 while(!exitTask.IsCompleted)
-                { await Task.WhenAny(exitTask,Task.Delay(1000)); lock(gate){au=last;} canceled=token.IsCancellationRequested; timedOut=(DateTime.UtcNow-start).TotalMinutes>=maxMinutes||(!interactive&&(DateTime.UtcNow-au).TotalMinutes>=idleMinutes);
+                { await Task.WhenAny(exitTask,Task.Delay(1000)); lock(gate){lastOutput=last;} canceled=token.IsCancellationRequested; timedOut=(DateTime.UtcNow-start).TotalMinutes>=maxMinutes||(!interactive&&(DateTime.UtcNow-lastOutput).TotalMinutes>=idleMinutes);
                     if(canceled||timedOut)
                         { if(!p.HasExited)
                             { try{ using(Process killer=Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,"taskkill.exe"),"/PID "+p.Id+" /T /F"){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true})) { if(!killer.WaitForExit(5000)) killer.Kill(); } }catch{}
