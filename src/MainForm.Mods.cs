@@ -141,7 +141,7 @@ public partial class MainForm:Form
             var author=System.Text.RegularExpressions.Regex.Match(block,@"class=""[^""]*WorkshopItemAuthorName[^""]*""[^>]*>\s*<a[^>]*href=""https://steamcommunity\.com/id/(?<id>[^/]+)/myworkshopfiles/\?appid=1623730(?:""|&)[^>]*>(?<name>[^<]+)</a>");
             // Items with no author link pointing to this game's workshop are dropped. The title
             // falls back to the author name when no title is found.
-            if(author.Success)results.Add(new WorkshopItem{Id=id,Title=WebUtility.HtmlDecode((t.Success?t.Groups[1].Value:author.Groups["name"].Value).Trim()),Author=WebUtility.HtmlDecode(author.Groups["name"].Value.Trim()),AuthorId=author.Groups["id"].Value,Description=clean(d.Success?d.Groups[1].Value:"")});
+            if(author.Success)results.Add(new WorkshopItem{Id=id,Title=WebUtility.HtmlDecode((t.Success?t.Groups[1].Value:author.Groups["name"].Value).Trim()),Author=WebUtility.HtmlDecode(author.Groups["name"].Value.Trim()),AuthorId=author.Groups["id"].Value,Description=PlainText(d.Success?d.Groups[1].Value:"")});
             else Log("已跳过无归属作者的工坊项："+id);
         }
         if(results.Count==0){Sync(()=>{if(onlineMods.DataSource==null)onlineMods.Rows.Clear();Log("未找到带已验证归属作者的专用模组。已拒绝显示缺少作者或无法验证的项目。");});return;}
@@ -152,7 +152,7 @@ public partial class MainForm:Form
     void Fail(string title,Exception ex){Log(title+"失败："+ex.Message);MessageBox.Show(ex.Message,title,MessageBoxButtons.OK,MessageBoxIcon.Warning);}
     void Warn(string text){Log(text);MessageBox.Show(text,Text,MessageBoxButtons.OK,MessageBoxIcon.Warning);}
     bool Confirm(string text,string title){return MessageBox.Show(text,title,MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes;}
-    static string clean(string html){return WebUtility.HtmlDecode(Regex.Replace(html,"<[^>]+>"," ")).Trim();}
+    static string PlainText(string html){return WebUtility.HtmlDecode(Regex.Replace(html,"<[^>]+>"," ")).Trim();}
     string Proxy(){var u=WebRequest.DefaultWebProxy==null?null:WebRequest.DefaultWebProxy.GetProxy(new Uri("https://steamcommunity.com/"));return u==null||u.Host=="steamcommunity.com"?"未使用系统代理。":"系统代理："+u;}
     void PopulateWorkshop(List<WorkshopItem> list){onlineMods.Rows.Clear();foreach(var item in list){int r=onlineMods.Rows.Add(item.Title,item.Id,"未验证；下载后按 Info.json 检查");onlineMods.Rows[r].Tag=item;}searchPageLabel.Text="第 "+searchPage+" 页";}
     string SelectedWorkshopId()
