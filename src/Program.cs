@@ -17,7 +17,7 @@ namespace PalworldHost {
             Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
             // The old failure file is deleted first, so one left behind from an earlier run cannot
             // be mistaken for a new failure.
-            if(args.Contains("--mod-test")){try{string resultFile=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"模组自测失败.txt");if(File.Exists(resultFile))File.Delete(resultFile);Task.Run(()=>ModTests.Run(AppDomain.CurrentDomain.BaseDirectory,args.Contains("--live"))).GetAwaiter().GetResult();}catch(Exception e){File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"模组自测失败.txt"),e.ToString());Environment.ExitCode=1;}return;}
+            if(args.Contains("--mod-test")){try{string failureFile=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"模组自测失败.txt");if(File.Exists(failureFile))File.Delete(failureFile);Task.Run(()=>ModTests.Run(AppDomain.CurrentDomain.BaseDirectory,args.Contains("--live"))).GetAwaiter().GetResult();}catch(Exception e){File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"模组自测失败.txt"),e.ToString());Environment.ExitCode=1;}return;}
             if(args.Contains("--self-test")){try{SelfTest.Run();}catch(Exception e){File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"自测失败.txt"),e.ToString());Environment.ExitCode=1;}return;}
             try{
             // The mutex name comes from a hash of the folder, which limits it to one running copy
