@@ -94,7 +94,7 @@ namespace PalworldHost {
  bool api=ini!=null&&ini.Get("RESTAPIEnabled","").Equals("True",StringComparison.OrdinalIgnoreCase);
  // The world is saved through REST first, with a 3-second pause before shutdown. The loop then
  // waits without limit until every matched process has exited.
- if(api){try{await Api("save","{}");await Task.Delay(3000);await Api("shutdown","{\"waittime\":0,\"message\":\"Shutting down\"}");}catch(Exception e){Log("REST API 停服失败，服务端可能已经退出："+e.Message);}}else Log("REST API 不可用；若服务端仍在运行，请调整世界或等待服务端自行退出。");for(int i=0;i<long.MaxValue;i++){bool all=true;foreach(var p in servers)all&=p.HasExited;if(all)break;await Task.Delay(1000);if(i>0&&i%8==0)Log("等待游戏确认退出并保存…");}
+ if(api){try{await Api("save","{}");await Task.Delay(3000);await Api("shutdown","{\"waittime\":0,\"message\":\"Shutting down\"}");}catch(Exception e){Log("REST API 停服失败，服务端可能已经退出："+e.Message);}}else Log("REST API 不可用；若服务端仍在运行，请调整世界或等待服务端自行退出。");for(int i=0;;i++){bool all=true;foreach(var p in servers)all&=p.HasExited;if(all)break;await Task.Delay(1000);if(i>0&&i%8==0)Log("等待游戏确认退出并保存…");}
  foreach(var p in servers)p.Dispose();
 }
  /// <summary>
